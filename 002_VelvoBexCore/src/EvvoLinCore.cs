@@ -1,0 +1,27 @@
+using System.Net.Http;
+using VelvoBex.Core.Http;
+using VelvoBex.Core.Setting;
+using VelvoBex.Core.Volume;
+using VelvoBex.Core.Volume.Special;
+using Newtonsoft.Json.Linq;
+
+namespace VelvoBex.Core
+{
+	public class EvvoLinCore
+	{
+		private readonly CoreSetting _coreSetting;
+		private readonly IEvvoLinCoreDelegate coreDelegate;
+
+		public CoreSetting CoreSetting => _coreSetting;
+
+		/// <summary>
+		/// Both arguments are stored as given with no null check, so a null setting surfaces later
+		/// through CoreSetting.
+		/// </summary>
+		public EvvoLinCore(CoreSetting setting, IEvvoLinCoreDelegate coreDelegate)
+		{
+			_coreSetting = setting;
+			this.coreDelegate = coreDelegate;
+		}
+	}
+}

@@ -1,0 +1,6 @@
+namespace VelvoBex.Desktop.Locations.Providers
+{
+    public partial class BoxProviderLoader : AbstractSQLiteProviderLoader
+    {
+    }
+}
