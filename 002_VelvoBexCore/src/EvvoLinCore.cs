@@ -1,8 +1,6 @@
 using System.Net.Http;
-using VelvoBex.Core.Http;
 using VelvoBex.Core.Setting;
 using VelvoBex.Core.Volume;
-using VelvoBex.Core.Volume.Special;
 using Newtonsoft.Json.Linq;
 
 namespace VelvoBex.Core

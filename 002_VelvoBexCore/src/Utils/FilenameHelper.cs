@@ -2,11 +2,11 @@ using System;
 
 namespace VelvoBex.Core.Utils
 {
-	public class FilenameHelper
+	public static class FilenameHelper
 	{
 		public const string FolderHeaderFilename = "ISFolderKey.ish";
 		public const string FileExtension = ".ist";
-		public static bool HasIScryptorExtension(string name)
+		public static bool HasIScryptorExtension(this string name)
 		{
 			// Comparison is case-insensitive; a null name throws.
 			return name.ToLowerInvariant().EndsWith(FileExtension);
