@@ -20,7 +20,7 @@ namespace VelvoBex.Core.Utils
 		public static bool IsIScryptorHeaderFilename(string name)
 		{
 			// Matches only the exact header file name, case-insensitively, not any ".ish" file.
-			return name.ToLowerInvariant().Equals(FolderHeaderFilename);
+			return name.ToLowerInvariant().Equals(FolderHeaderFilename.ToLowerInvariant());
 		}
 
 		public static string AddIScryptorExtension(string filename)

@@ -133,7 +133,7 @@ namespace VelvoBex.Desktop.FileSystem
             uint flags = 0x00;
             if (!mountGlobal)
             {
-                flags = flags.JoinMountFlag(Core.Volume.MountFlags.CurrentSessionOnly);
+                flags = flags.JoinMountFlag(Core.Volume.MountFlags.CBFS_SYMLINK_LOCAL);
             }
 
             switch (storageType)
@@ -141,12 +141,12 @@ namespace VelvoBex.Desktop.FileSystem
                 case CombinedDriveType.Fixed:
                     if (useRecycleBin & mountGlobal)
                     {
-                        flags = flags.JoinMountFlag(Core.Volume.MountFlags.UseRecycleBin);//只有一个任务盘开启的时候才能开启回收站，不然回收站会收集到其他的目录
+                        flags = flags.JoinMountFlag(Core.Volume.MountFlags.CBFS_SYMLINK_MOUNT_MANAGER);//只有一个任务盘开启的时候才能开启回收站，不然回收站会收集到其他的目录
                     }
                     break;
 
                 case CombinedDriveType.Network:
-                    flags = flags.JoinMountFlag(Core.Volume.MountFlags.MountAsNetwork);
+                    flags = flags.JoinMountFlag(Core.Volume.MountFlags.CBFS_SYMLINK_NETWORK);
                     break;
 
                 default:

@@ -81,5 +81,68 @@ namespace VelvoBex.Desktop.FileSystem
             // assigns it.
             return volume?.GetVirtualPath(file);
         }
+
+        public string GetPath(string virtualPath)
+        {
+            return volume.GetPath(virtualPath);
+        }
+
+        public void CreateFolderKey(string path)
+        {
+            volume.CreateFolderKey(path);
+        }
+
+        public void EncryptFilename(string virtualPath)
+        {
+            volume.EncryptFilename(virtualPath);
+        }
+
+        public void DecryptFilename(string virtualPath)
+        {
+            volume.DecryptFilename(virtualPath);
+        }
+
+        public string GetPlainPath(string file)
+        {
+            return volume.GetPlainPath(file);
+        }
+
+        public bool IsEncryptedItem(string path)
+        {
+            return volume.IsEncryptedItem(path);
+        }
+
+        public bool IsFileNameEncrypted(string path)
+        {
+            return volume.IsFileNameEncrypted(path);
+        }
+
+        /// <summary>
+        /// Encrypting makes sense for a plain item, decrypting for an encrypted one.
+        /// </summary>
+        public bool IsCryptOperationReasonable(string virtualPath, bool encrypt)
+        {
+            return encrypt != volume.IsEncryptedItem(virtualPath);
+        }
+
+        public void CreateEncryptedDirectory(string absoluteVirtualPath)
+        {
+            volume.CreateEncryptedDirectory(absoluteVirtualPath);
+        }
+
+        public void CreatePlaintextDirectory(string absoluteVirtualPath)
+        {
+            volume.CreatePlaintextDirectory(absoluteVirtualPath);
+        }
+
+        public void DeleteItem(string absoluteVirtualPath)
+        {
+            volume.DeleteItem(absoluteVirtualPath);
+        }
+
+        public void CopyDirectoryProperties(string absoluteVirtualSourcePath, string absoluteVirtualDestinationPath)
+        {
+            volume.CopyDirectoryProperties(absoluteVirtualSourcePath, absoluteVirtualDestinationPath);
+        }
     }
 }

@@ -8,7 +8,6 @@ using callback.CBFSConnect;
 
 using VelvoBex.Core;
 using VelvoBex.Core.Enitity;
-using VelvoBex.Core.Strategies;
 using VelvoBex.Core.Utils;
 using VelvoBex.Desktop.Common;
 using VelvoBex.Desktop.FileSystem.CPath;

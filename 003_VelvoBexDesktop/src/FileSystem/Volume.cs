@@ -10,6 +10,7 @@ using VelvoBex.Core.Setting;
 using VelvoBex.Core.Utils;
 using VelvoBex.Core.Volume;
 using VelvoBex.Desktop.Common;
+using VelvoBex.Desktop.FileSystem.CPath;
 using VelvoBex.Desktop.FileSystem.Delegate;
 using VelvoBex.Desktop.FileSystem.Exceptions;
 using VelvoBex.Desktop.Locations;
@@ -493,6 +494,198 @@ namespace VelvoBex.Desktop.FileSystem
             }
             return Path.DirectorySeparatorChar + desktopLocation.FolderName + relativePath;
         }
+        /// <summary>
+        /// Maps a path on the drive to the physical item: "\Folder\rest" is rest under the valid
+        /// location named Folder. The last name is found as the plain item, "name.ist" or the
+        /// encoded "name.ist"; a name that is none of them maps to the plain path. Null for the
+        /// root, FileNotFoundException when no valid location has the folder name.
+        /// </summary>
+        public override string GetPath(string virtualPath)
+        {
+            if (PathCache.Current.TryGetPhysicalPath(virtualPath, out var cached) && PathUtil.Exists(cached))
+            {
+                return cached;
+            }
+            var parts = virtualPath.Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0)
+            {
+                return null;
+            }
+            var location = DesktopLocationManager.Instance.ValidDesktopLocations
+                .FirstOrDefault(o => o.FolderName.Equals(parts[0], StringComparison.OrdinalIgnoreCase));
+            if (location == null)
+            {
+                throw new System.IO.FileNotFoundException(virtualPath);
+            }
+            var physicalPath = location.Path;
+            for (int i = 1; i < parts.Length; i++)
+            {
+                physicalPath = FindPhysicalItem(physicalPath, parts[i]);
+            }
+            if (PathUtil.Exists(physicalPath))
+            {
+                PathCache.Current.Add(virtualPath, physicalPath);
+            }
+            return physicalPath;
+        }
+
+        private static string FindPhysicalItem(string directory, string name)
+        {
+            var plain = Path.Combine(directory, name);
+            if (PathUtil.Exists(plain))
+            {
+                return plain;
+            }
+            var encrypted = FilenameHelper.AddIScryptorExtension(plain);
+            if (File.Exists(encrypted))
+            {
+                return encrypted;
+            }
+            var encoded = Path.Combine(directory, FilenameHelper.AddIScryptorExtension(EncryptionService.EncodeName(name)));
+            return File.Exists(encoded) ? encoded : plain;
+        }
+
+        /// <summary>
+        /// True when the physical name, less ".ist", is an encoded name.
+        /// </summary>
+        public override bool IsFileNameEncrypted(string path)
+        {
+            var name = FilenameHelper.RemoveIScryptorExtensionIfRequired(Path.GetFileName(GetPath(path)));
+            return EncryptionService.IsEncryptedString(name, out _);
+        }
+
+        public override void EncryptFilename(string absoluteVirtualPath)
+        {
+            RenameEncryptedFiles(absoluteVirtualPath, true);
+        }
+
+        public override void DecryptFilename(string absoluteVirtualPath)
+        {
+            RenameEncryptedFiles(absoluteVirtualPath, false);
+        }
+
+        /// <summary>
+        /// Gives each ".ist" file at or under the path its encoded or its plain name.
+        /// </summary>
+        private void RenameEncryptedFiles(string absoluteVirtualPath, bool encode)
+        {
+            var physicalPath = GetPath(absoluteVirtualPath);
+            var isDirectory = Directory.Exists(physicalPath);
+            var files = isDirectory
+                ? System.IO.Directory.GetFiles(physicalPath, "*" + FilenameHelper.FileExtension, System.IO.SearchOption.AllDirectories)
+                : new[] { physicalPath };
+            foreach (var file in files.Where(FilenameHelper.HasIScryptorExtension))
+            {
+                var name = FilenameHelper.RemoveIScryptorExtensionIfRequired(Path.GetFileName(file));
+                var isEncoded = EncryptionService.IsEncryptedString(name, out var plainName);
+                if (isEncoded == encode)
+                {
+                    continue;
+                }
+                var newName = encode ? EncryptionService.EncodeName(name) : plainName;
+                System.IO.File.Move(file, Path.Combine(Path.GetDirectoryName(file), FilenameHelper.AddIScryptorExtension(newName)));
+            }
+            PathCache.Current.InvalidatePaths(absoluteVirtualPath, physicalPath, isDirectory);
+        }
+
+        /// <summary>
+        /// Writes the folder key: the ids allowed in the folder, here the serial of the key in use.
+        /// </summary>
+        public void CreateFolderKey(string absoluteVirtualPath)
+        {
+            var headerFile = FilenameHelper.AddIScryptorHeaderFilename(GetPath(absoluteVirtualPath));
+            System.IO.File.WriteAllLines(headerFile, new[] { DongleService.Current.GetDeviceSN() });
+        }
+
+        public override void CreateEncryptedDirectory(string absoluteVirtualPath)
+        {
+            CreatePlaintextDirectory(absoluteVirtualPath);
+            CreateFolderKey(absoluteVirtualPath);
+        }
+
+        public override void CreatePlaintextDirectory(string absoluteVirtualPath)
+        {
+            Directory.CreateDirectory(GetPath(absoluteVirtualPath));
+        }
+
+        /// <summary>
+        /// The ids in the folder key of the folder that holds the path (a directory holds itself).
+        /// With verifyAccess, a folder key without the serial of the key in use is refused.
+        /// </summary>
+        public override List<string> GetPermissionIds(string virtualPath, bool verifyAccess)
+        {
+            var physicalPath = GetPath(virtualPath);
+            var folder = Directory.Exists(physicalPath) ? physicalPath : Path.GetDirectoryName(physicalPath);
+            var headerFile = FilenameHelper.AddIScryptorHeaderFilename(folder);
+            if (!File.Exists(headerFile))
+            {
+                return new List<string>();
+            }
+            var ids = System.IO.File.ReadAllLines(headerFile).Where(o => !string.IsNullOrWhiteSpace(o)).ToList();
+            if (verifyAccess && !ids.Contains(DongleService.Current.GetDeviceSN()))
+            {
+                throw new AccessDeniedException(virtualPath);
+            }
+            return ids;
+        }
+
+        /// <summary>
+        /// An ".ist" file, or a folder with a folder key.
+        /// </summary>
+        public bool IsEncryptedItem(string absoluteVirtualPath)
+        {
+            var physicalPath = GetPath(absoluteVirtualPath);
+            return Directory.Exists(physicalPath)
+                ? EncryptionService.IsEncryptedFolder(physicalPath)
+                : FilenameHelper.HasIScryptorExtension(physicalPath);
+        }
+
+        /// <summary>
+        /// The physical path that the item has when plain: ".ist" dropped and the name decoded.
+        /// </summary>
+        public string GetPlainPath(string absoluteVirtualPath)
+        {
+            var physicalPath = GetPath(absoluteVirtualPath);
+            if (!FilenameHelper.HasIScryptorExtension(physicalPath))
+            {
+                return physicalPath;
+            }
+            EncryptionService.IsEncryptedString(FilenameHelper.RemoveIScryptorExtensionIfRequired(Path.GetFileName(physicalPath)), out var plainName);
+            return Path.Combine(Path.GetDirectoryName(physicalPath), plainName);
+        }
+
+        public override void DeleteItem(string absoluteVirtualPath)
+        {
+            var physicalPath = GetPath(absoluteVirtualPath);
+            var isDirectory = Directory.Exists(physicalPath);
+            if (fileSystem != null)
+            {
+                PrepareForDeletion(physicalPath);
+            }
+            if (isDirectory)
+            {
+                Directory.Delete(physicalPath, true);
+            }
+            else
+            {
+                File.Delete(physicalPath);
+            }
+            PathCache.Current.InvalidatePaths(absoluteVirtualPath, physicalPath, isDirectory);
+        }
+
+        /// <summary>
+        /// Attributes and times of the source directory go to the destination.
+        /// </summary>
+        public override void CopyDirectoryProperties(string absoluteVirtualSourcePath, string absoluteVirtualDestinationPath)
+        {
+            var source = new System.IO.DirectoryInfo(GetPath(absoluteVirtualSourcePath));
+            var destination = GetPath(absoluteVirtualDestinationPath);
+            File.SetAttributes(destination, source.Attributes);
+            Directory.SetCreationTimeUtc(destination, source.CreationTimeUtc);
+            Directory.SetLastAccessTimeUtc(destination, source.LastAccessTimeUtc);
+            Directory.SetLastWriteTimeUtc(destination, source.LastWriteTimeUtc);
+        }
+
         /// <summary>
         /// Closes open handles on the path so it can be deleted; needs a mounted file system.
         /// </summary>

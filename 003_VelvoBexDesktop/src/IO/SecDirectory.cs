@@ -5,8 +5,6 @@ using System.IO;
 using System.Security.AccessControl;
 using Alphaleonis.Win32.Filesystem;
 using VelvoBex.Core;
-using VelvoBex.Core.Log;
-using VelvoBex.Core.Storage;
 using VelvoBex.Core.Utils;
 using Directory = Alphaleonis.Win32.Filesystem.Directory;
 using File = Alphaleonis.Win32.Filesystem.File;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.AccessControl;
 using System.Threading;
-using VelvoBex.Common;
-using VelvoBex.Common.IO;
 using VelvoBex.Core;
 using VelvoBex.Core.Enitity;
 using VelvoBex.Core.Encryption;
@@ -453,14 +451,15 @@ namespace VelvoBex.Desktop.IO
                     throw new DongleEncModeException(Filename, valueEncryptMode, DongleService.Current.EncModeCache);
                 }
 
+                // Reads stop at the plain length kept in the header, so a read past the end
+                // returns fewer bytes, and 0 at the end.
+                bytesToRead = (int)Math.Max(0, Math.Min(bytesToRead, header.GetFileLength(Stream) - offset));
                 EncryptionService.ReadAndDecrypt(
                     offset, bytesToRead,
                     buffer, Stream);
 
                 Stream.Flush();
 
-                // Encrypted reads return the requested count rather than the count actually read,
-                // so reads past the end are not shortened.
                 return bytesToRead;
             }
         }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Security.AccessControl;
-using VelvoBex.Common.IO;
 using VelvoBex.Core;
 using VelvoBex.Core.Encryption.Header;
 using Alphaleonis.Win32.Filesystem;

@@ -82,7 +82,7 @@ namespace VelvoBex.Desktop.Locations
         void Core_Resetted(object sender, SettingsResetEventArgs e)
         {
             // Only a client reset clears the locations; other reset types leave them untouched.
-            if (e.Type == ResetType.Client)
+            if (e.Type == ResetType.Reset)
             {
                 foreach (DesktopLocation item in _locationsCaches.Values)
                 {

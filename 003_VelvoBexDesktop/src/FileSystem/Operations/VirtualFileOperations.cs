@@ -6,7 +6,6 @@ using VelvoBex.Desktop.Common;
 using VelvoBex.Desktop.FileSystem.Context;
 using VelvoBex.Desktop.FileSystem.Delegate;
 using VelvoBex.Desktop.IO;
-using VelvoBex.Desktop.IO.NTFS;
 using VelvoBex.Desktop.Locations;
 using System;
 using System.Collections.Generic;

@@ -5,11 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Alphaleonis.Win32.Filesystem;
 using VelvoBex.Core;
-using VelvoBex.Core.Log;
-using VelvoBex.Core.Storage;
-using VelvoBex.Core.Toolkit;
 using VelvoBex.Desktop.IO;
-using VelvoBex.Desktop.Shell;
 
 #endregion
 
@@ -36,6 +32,15 @@ namespace VelvoBex.Desktop.Locations.Providers
         {
             LocalApplicationDataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             Cache = new Dictionary<int, AbstractProviderLoader>();
+            foreach (var provider in new AbstractProviderLoader[]
+            {
+                new DropboxProviderLoader(), new OneDriveProviderLoader(), new GoogleDriveProviderLoader(),
+                new BoxProviderLoader(), new OneDriveForBusinessProviderLoader(), new SugarSyncProviderLoader(),
+                new EngnytProviderLoader()
+            })
+            {
+                Cache[provider.ProviderId] = provider;
+            }
         }
 
 
@@ -78,6 +83,14 @@ namespace VelvoBex.Desktop.Locations.Providers
         {
             var values = Cache.Values;
             return values?.ToList();
+        }
+
+        /// <summary>
+        /// False when the provider has no client process to look for.
+        /// </summary>
+        public virtual bool IsSyncAppRunning()
+        {
+            return false;
         }
 
         public virtual byte[] GetVirtualDesktopIniContent()

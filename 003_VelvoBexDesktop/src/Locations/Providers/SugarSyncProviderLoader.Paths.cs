@@ -1,0 +1,29 @@
+using System;
+using System.Collections.Generic;
+
+namespace VelvoBex.Desktop.Locations.Providers
+{
+    /// <summary>
+    /// SugarSync: its sync folder from the default folder in the user profile.
+    /// </summary>
+    public partial class SugarSyncProviderLoader
+    {
+        public override int ProviderId => 5;
+
+        protected override string Name => "SugarSync";
+
+        public override string Scheme => "sugarsync";
+
+        protected override string ConfigIdentifier => Name;
+
+        public override bool SupportsMultipleLocations => false;
+
+        public override bool SyncStatusEnabled => false;
+
+        public override List<string> GetPath()
+        {
+            var path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "SugarSync");
+            return System.IO.Directory.Exists(path) ? new List<string> { path } : null;
+        }
+    }
+}
