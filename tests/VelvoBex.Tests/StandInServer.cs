@@ -13,9 +13,9 @@ namespace VelvoBex.Tests
     {
         private readonly AccountServer server;
 
-        public StandInServer()
+        public StandInServer(int port = 0)
         {
-            Port = FreePort();
+            Port = port == 0 ? FreePort() : port;
             UsersFile = Path.Combine(TempDir.Create(), "users.json");
             server = new AccountServer(Port, UsersFile);
             server.Start();

@@ -1,6 +1,5 @@
 using VelvoBex.Commons;
 using VelvoBex.Core.Enitity;
-using VelvoBex.Helper;
 using Newtonsoft.Json.Linq;
 using System;
 using System.IO;

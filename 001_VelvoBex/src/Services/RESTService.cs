@@ -5,7 +5,7 @@ using VelvoBex.Core.Service;
 using VelvoBex.Core.Utils;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
-using System.Windows.Forms;
+using System.Configuration;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -40,7 +40,7 @@ namespace VelvoBex.Services
 
         public RESTService()
         {
-            string https = "https://api.example/wp-dashborad/wp-json";
+            string https = ConfigurationManager.AppSettings["ServerHttpsPrefix"] ?? "https://api.example/wp-dashborad/wp-json";
             string version = "v2";
             LogOutHelper.ClientLog.Info(string.Format("ServerHttpsPrefix= {0}", https));
             LogOutHelper.ClientLog.Info(string.Format("ServerHttpsVersion= {0}", version));

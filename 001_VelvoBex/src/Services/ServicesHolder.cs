@@ -1,7 +1,6 @@
 using VelvoBex.Core;
 using VelvoBex.Core.Encryption;
 using VelvoBex.Core.Setting;
-using VelvoBex.Helper;
 using VelvoBex.ServiceModel;
 using VelvoBex.ViewModel;
 

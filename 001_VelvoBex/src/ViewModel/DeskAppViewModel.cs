@@ -8,13 +8,11 @@ using VelvoBex.Core.Encryption;
 
 using VelvoBex.Core.Enitity;
 
-using VelvoBex.Core.IO;
 
 using VelvoBex.Core.Utils;
 
 using VelvoBex.Desktop;
 
-using VelvoBex.Desktop.File;
 
 using VelvoBex.Desktop.FileSystem;
 

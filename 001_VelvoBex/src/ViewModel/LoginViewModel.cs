@@ -10,7 +10,6 @@ using VelvoBex.Core.Utils;
 using VelvoBex.Desktop.Locations;
 using VelvoBex.Services;
 using VelvoBex.UserControls;
-using VelvoBex.WebSocket;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Net;

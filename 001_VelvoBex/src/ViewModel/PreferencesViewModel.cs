@@ -2,7 +2,6 @@ using GalaSoft.MvvmLight;
 using VelvoBex.Commons;
 using VelvoBex.Core.Enitity;
 using VelvoBex.Core.Utils;
-using VelvoBex.Text;
 using System.Windows;
 
 namespace VelvoBex.ViewModel

@@ -84,11 +84,11 @@ namespace VelvoBex.ViewModel
                 // UI thread.
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
-                    if (e.Verb == LocationChangedVerb.Add)
+                    if (e.Verb == LocationChangedVerb.Added)
                     {
                         Locations.Add(e.Location);
                     }
-                    else if (e.Verb == LocationChangedVerb.Remove)
+                    else if (e.Verb == LocationChangedVerb.Removed)
                     {
                         Locations.Remove(e.Location);
                     }
@@ -104,12 +104,12 @@ namespace VelvoBex.ViewModel
         /// </summary>
         public void AddLocation(string driPath)
         {
-            DesktopLocationManager.Instance.AddCustomDesktopLocation(driPath, updateDb: true);
+            DesktopLocationManager.Instance.AddCustomDesktopLocation(driPath, enableDesktopLocation: true);
         }
 
         public void RemoveLocation(DesktopLocation removeItem)
         {
-            DesktopLocationManager.Instance.RemoveDesktopLocation(removeItem, updateDb: true);
+            DesktopLocationManager.Instance.RemoveDesktopLocation(removeItem, evenAsProvider: true);
         }
     }
 }

@@ -32,7 +32,7 @@ namespace VelvoBex.Views.Login
         private async void Window_Loaded(object sender, RoutedEventArgs e)
         {
             //启动更新服务
-            AutoUpdateService.Open();
+            ServicesHolder.AutoUpdateService.Open();
 
             //保存的用户信息
             await Task.Run(() =>
@@ -131,7 +131,7 @@ namespace VelvoBex.Views.Login
                     App.IsLogin = true;
                     App.AppBootStrap.InitSystemTray();
                     //开机加载虚拟磁盘
-                    DesktopServices.OpenVirtualDisk();
+                    ServicesHolder.DesktopServices.OpenVirtualDisk();
                 }
                 else
                 {

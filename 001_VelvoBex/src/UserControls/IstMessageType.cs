@@ -1,0 +1,10 @@
+namespace VelvoBex.UserControls
+{
+    public enum IstMessageType
+    {
+        Tips,
+        Warnning,
+        Error,
+        YesOrNo
+    }
+}
