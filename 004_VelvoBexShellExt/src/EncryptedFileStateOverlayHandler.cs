@@ -8,11 +8,8 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Reflection;
 
-using SharpShell;
 using SharpShell.SharpIconOverlayHandler;
-using SharpShell.Attributes;
 using SharpShell.Interop;
-using SharpShell.Diagnostics;
 
 namespace VelvoBex.ShellExt
 {
