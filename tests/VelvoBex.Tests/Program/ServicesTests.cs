@@ -61,13 +61,16 @@ namespace VelvoBex.Tests.Program
         [Fact]
         public async Task RememberedLoginNameIsRestoredAndForgotten()
         {
-            await ConfigManager.Current.SaveLoginInfoAsync(true, "alice", "s3cretPassword");
-            Assert.True(ConfigManager.Current.GetSaveLoginInfo(out var name, out _));
-            Assert.Equal("alice", name);
-            Assert.DoesNotContain("s3cretPassword", File.ReadAllText(Path.Combine(ConfigManager.IstLocalDir, "setting", "login.json")));
+            using (new ProgramFixture())
+            {
+                await ConfigManager.Current.SaveLoginInfoAsync(true, "alice", "s3cretPassword");
+                Assert.True(ConfigManager.Current.GetSaveLoginInfo(out var name, out _));
+                Assert.Equal("alice", name);
+                Assert.DoesNotContain("s3cretPassword", File.ReadAllText(Path.Combine(ConfigManager.IstLocalDir, "setting", "login.json")));
 
-            await ConfigManager.Current.SaveLoginInfoAsync(false, "alice", "s3cretPassword");
-            Assert.False(ConfigManager.Current.GetSaveLoginInfo(out _, out _));
+                await ConfigManager.Current.SaveLoginInfoAsync(false, "alice", "s3cretPassword");
+                Assert.False(ConfigManager.Current.GetSaveLoginInfo(out _, out _));
+            }
         }
 
         [Fact]

@@ -105,6 +105,15 @@ namespace VelvoBex.Desktop.Locations.Providers
 
         public abstract List<string> GetPath();
 
+        /// <summary>
+        /// The client's default folder in the user profile, when it exists; null when not.
+        /// </summary>
+        protected static List<string> GetUserProfileFolder(string folderName)
+        {
+            var path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), folderName);
+            return System.IO.Directory.Exists(path) ? new List<string> { path } : null;
+        }
+
         public virtual void OnFileCreated(string path)
         {
 

@@ -43,8 +43,7 @@ namespace VelvoBex.Desktop.Locations.Providers
                     LogOutHelper.ClientLog.Warn(e);
                 }
             }
-            var path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Dropbox");
-            return System.IO.Directory.Exists(path) ? new List<string> { path } : null;
+            return GetUserProfileFolder("Dropbox");
         }
     }
 }

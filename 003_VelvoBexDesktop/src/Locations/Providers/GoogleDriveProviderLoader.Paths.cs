@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 namespace VelvoBex.Desktop.Locations.Providers
@@ -22,8 +21,7 @@ namespace VelvoBex.Desktop.Locations.Providers
 
         public override List<string> GetPath()
         {
-            var path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Google Drive");
-            return System.IO.Directory.Exists(path) ? new List<string> { path } : null;
+            return GetUserProfileFolder("Google Drive");
         }
     }
 }
