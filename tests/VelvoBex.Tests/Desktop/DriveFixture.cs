@@ -54,6 +54,7 @@ namespace VelvoBex.Tests.Desktop
         public DesktopApp App { get; }
         public RecordingDelegate Delegate { get; } = new RecordingDelegate();
         public string LocationPath { get; }
+        public string KeyFile => key.FilePath;
         public Driver Driver { get; }
         public VolumeSettings Settings => Core.CoreSetting.VolumeSettings;
 
@@ -119,14 +120,14 @@ namespace VelvoBex.Tests.Desktop
             }
         }
 
-        public byte[] Read(string path, IntPtr context, long position, int count)
+        public byte[] Read(string path, IntPtr context, long position, int count, int resultCode = 0)
         {
             var buffer = Marshal.AllocHGlobal(count);
             try
             {
                 var args = new CbfsReadFileEventArgs { FileName = path, FileContext = context, Position = position, BytesToRead = count, Buffer = buffer };
                 cbfs.OnReadFile(cbfs, args);
-                Assert.Equal(0, args.ResultCode);
+                Assert.Equal(resultCode, args.ResultCode);
                 var data = new byte[args.BytesRead];
                 Marshal.Copy(buffer, data, 0, data.Length);
                 return data;

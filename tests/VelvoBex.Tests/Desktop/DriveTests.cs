@@ -3,6 +3,7 @@ using System.Linq;
 using VelvoBex.Core.Encryption;
 using VelvoBex.Core.Encryption.Header;
 using VelvoBex.Core.Volume;
+using VelvoBex.Desktop.FileSystem;
 using Xunit;
 
 namespace VelvoBex.Tests.Desktop
@@ -95,6 +96,24 @@ namespace VelvoBex.Tests.Desktop
                 Assert.False(File.Exists(Path.Combine(drive.LocationPath, "b.txt.ist")));
                 Assert.Equal(-1, drive.Driver.Delete(@"\Docs"));
                 Assert.True(drive.Delegate.Has(@"OnDeletingLocationIsRestricted \Docs"));
+            }
+        }
+
+        [Fact]
+        public void FileOfAnotherEncryptionModeIsRefusedAndReported()
+        {
+            using (var drive = new DriveFixture())
+            {
+                var created = drive.Driver.Create(@"\Docs\a.txt");
+                drive.Driver.Write(@"\Docs\a.txt", created.FileContext, 0, Data(100));
+                drive.Driver.Close(@"\Docs\a.txt", created.FileContext);
+
+                File.WriteAllText(drive.KeyFile, File.ReadAllText(drive.KeyFile).Replace("mode=2", "mode=1"));
+                Assert.Equal("ecb", DongleService.Current.GetEncMode());
+                var opened = drive.Driver.Open(@"\Docs\a.txt");
+                drive.Driver.Read(@"\Docs\a.txt", opened.FileContext, 0, 10, CBFSUtils.ERROR_INTERNAL_ERROR);
+                Assert.True(drive.Delegate.Has("OnDongleEncModeException " + EncryptionService.EncodeName("a.txt") + ".ist"));
+                drive.Driver.Close(@"\Docs\a.txt", opened.FileContext);
             }
         }
 

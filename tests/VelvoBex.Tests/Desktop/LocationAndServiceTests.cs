@@ -4,6 +4,7 @@ using System.Linq;
 using System.Security.AccessControl;
 using System.Threading;
 using VelvoBex.Core.Encryption;
+using VelvoBex.Desktop.FileSystem.Exceptions;
 using VelvoBex.Desktop.IO;
 using VelvoBex.Desktop.Locations;
 using VelvoBex.Desktop.Locations.Exceptions;
@@ -98,12 +99,19 @@ namespace VelvoBex.Tests.Desktop
                 Assert.False(service.IsCryptOperationReasonable(@"\Docs\a.txt", true));
 
                 service.CreateEncryptedDirectory(@"\Docs\Secret");
+                var volume = service.CreateVolume();
+                Assert.Equal(new[] { TestKey.Serial }, volume.GetPermissionIds(@"\Docs\Secret", true));
+                Assert.Empty(volume.GetPermissionIds(@"\Docs\a.txt", true));
                 service.CreatePlaintextDirectory(@"\Docs\Open");
                 Assert.True(service.IsEncryptedItem(@"\Docs\Secret"));
                 Assert.False(service.IsEncryptedItem(@"\Docs\Open"));
                 Assert.True(service.IsCryptOperationReasonable(@"\Docs\Open", true));
                 Assert.Throws<FileNotFoundException>(() => service.GetVirtualPath("/elsewhere/a.txt"));
 
+                using (new TestKey("9099999999999"))
+                {
+                    Assert.Throws<AccessDeniedException>(() => volume.GetPermissionIds(@"\Docs\Secret", true));
+                }
                 service.DeleteItem(@"\Docs\Secret");
                 Assert.False(Directory.Exists(Path.Combine(drive.LocationPath, "Secret")));
             }
