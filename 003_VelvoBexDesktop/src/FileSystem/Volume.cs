@@ -650,8 +650,20 @@ namespace VelvoBex.Desktop.FileSystem
             {
                 return physicalPath;
             }
-            EncryptionService.IsEncryptedString(FilenameHelper.RemoveIScryptorExtensionIfRequired(Path.GetFileName(physicalPath)), out var plainName);
-            return Path.Combine(Path.GetDirectoryName(physicalPath), plainName);
+            return Path.Combine(Path.GetDirectoryName(physicalPath), GetPlainFilename(Path.GetFileName(physicalPath)));
+        }
+
+        /// <summary>
+        /// The name that a physical file shows on the drive: ".ist" dropped and the name decoded.
+        /// </summary>
+        internal static string GetPlainFilename(string physicalName)
+        {
+            if (!FilenameHelper.HasIScryptorExtension(physicalName))
+            {
+                return physicalName;
+            }
+            EncryptionService.IsEncryptedString(FilenameHelper.RemoveIScryptorExtensionIfRequired(physicalName), out var plainName);
+            return plainName;
         }
 
         public override void DeleteItem(string absoluteVirtualPath)

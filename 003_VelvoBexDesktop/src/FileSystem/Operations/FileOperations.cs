@@ -439,7 +439,7 @@ namespace VelvoBex.Desktop.FileSystem.Operations
                 {
                     continue;
                 }
-                var virtualName = isFile ? GetVirtualFilename(name) : name;
+                var virtualName = isFile ? Volume.GetPlainFilename(name) : name;
                 var entry = CreateEntry(physicalPath, virtualName);
                 if (entry != null)
                 {
@@ -570,16 +570,6 @@ namespace VelvoBex.Desktop.FileSystem.Operations
         private string GetPhysicalFilename(string name)
         {
             return FilenameHelper.AddIScryptorExtension(Settings.IsEncFileName ? EncryptionService.EncodeName(name) : name);
-        }
-
-        private static string GetVirtualFilename(string physicalName)
-        {
-            if (!FilenameHelper.HasIScryptorExtension(physicalName))
-            {
-                return physicalName;
-            }
-            EncryptionService.IsEncryptedString(FilenameHelper.RemoveIScryptorExtensionIfRequired(physicalName), out var name);
-            return name;
         }
 
         private IntPtr Track(SecFile file)
