@@ -1,6 +1,7 @@
 // Stand-in for AlphaFS (Alphaleonis.Win32.Filesystem), which calls kernel32 and so works only on
 // Windows. It holds only the members that this project calls and hands each on to System.IO.
-// There are no alternate data streams here, so none are listed.
+// Linux has no alternate data streams: a named stream "file:stream" is kept as a file of that
+// name beside its host, and none are listed.
 using System;
 using System.Collections.Generic;
 using System.IO;

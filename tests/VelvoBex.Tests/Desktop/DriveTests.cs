@@ -117,6 +117,39 @@ namespace VelvoBex.Tests.Desktop
             }
         }
 
+        [Fact]
+        public void NamedStreamIsWrittenAndReadBack()
+        {
+            using (var drive = new DriveFixture())
+            {
+                var created = drive.Driver.Create(@"\Docs\a.txt");
+                drive.Driver.Close(@"\Docs\a.txt", created.FileContext);
+                var stream = drive.Driver.Create(@"\Docs\a.txt:Zone.Identifier");
+                Assert.Equal(0, stream.ResultCode);
+                drive.Driver.Write(@"\Docs\a.txt:Zone.Identifier", stream.FileContext, 0, Data(300));
+                drive.Driver.Close(@"\Docs\a.txt:Zone.Identifier", stream.FileContext);
+
+                var opened = drive.Driver.Open(@"\Docs\a.txt:Zone.Identifier");
+                Assert.Equal(Data(300), drive.Driver.Read(@"\Docs\a.txt:Zone.Identifier", opened.FileContext, 0, 1000));
+                drive.Driver.Close(@"\Docs\a.txt:Zone.Identifier", opened.FileContext);
+            }
+        }
+
+        [Fact]
+        public void RenameOntoARefusedNameIsReportedAndDenied()
+        {
+            using (var drive = new DriveFixture())
+            {
+                var created = drive.Driver.Create(@"\Docs\notes.txt");
+                drive.Driver.Close(@"\Docs\notes.txt", created.FileContext);
+
+                Assert.Equal(CBFSUtils.ERROR_ACCESS_DENIED, drive.Driver.Rename(@"\Docs\notes.txt", @"\Docs\notes.exe"));
+                Assert.True(drive.Delegate.Has(@"OnDeniedFileExtension \Docs\notes.exe"));
+                Assert.Equal(CBFSUtils.ERROR_ACCESS_DENIED, drive.Driver.Rename(@"\Docs\notes.txt", @"\notes.txt"));
+                Assert.Equal(new[] { "notes.txt" }, drive.Driver.List(@"\Docs"));
+            }
+        }
+
         [Theory]
         [InlineData(@"\new.txt", "OnItemFailedToCreateInRoot")]
         [InlineData(@"\Docs\a.ist", "OnFileExtensionNotAllowed")]

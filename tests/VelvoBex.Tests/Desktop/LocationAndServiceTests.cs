@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Security.AccessControl;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using VelvoBex.Core.Encryption;
 using VelvoBex.Desktop.FileSystem.Exceptions;
 using VelvoBex.Desktop.IO;
@@ -33,6 +34,36 @@ namespace VelvoBex.Tests.Desktop
                 manager.RemoveDesktopLocation(manager.StoredDesktopLocations.Single(), evenAsProvider: true);
                 Assert.Equal(LocationChangedVerb.Removed, change.Verb);
                 Assert.Empty(manager.StoredDesktopLocations);
+            }
+        }
+
+        [Fact]
+        public void EachDropboxFolderIsItsOwnLocationOnTheDrive()
+        {
+            var config = TempDir.Create();
+            var personal = Path.Combine(config, "Dropbox");
+            var business = Path.Combine(config, "Dropbox (Acme)");
+            Directory.CreateDirectory(personal);
+            Directory.CreateDirectory(business);
+            File.WriteAllText(Path.Combine(personal, "info.json"),
+                new JObject { ["personal"] = new JObject { ["path"] = personal }, ["business"] = new JObject { ["path"] = business } }.ToString());
+            var saved = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+            try
+            {
+                using (var drive = new DriveFixture())
+                {
+                    Assert.Equal(new[] { "Docs", "Dropbox", "Dropbox (Acme)" }, drive.Driver.List(@"\").OrderBy(o => o));
+                    drive.Settings.IsEncFileName = false;
+                    var created = drive.Driver.Create(@"\Dropbox (Acme)\a.txt");
+                    Assert.Equal(0, created.ResultCode);
+                    drive.Driver.Close(@"\Dropbox (Acme)\a.txt", created.FileContext);
+                    Assert.True(File.Exists(Path.Combine(business, "a.txt.ist")));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", saved);
             }
         }
 

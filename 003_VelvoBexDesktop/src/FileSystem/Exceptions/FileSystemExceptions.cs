@@ -5,7 +5,7 @@ namespace VelvoBex.Desktop.FileSystem.Exceptions
     /// <summary>
     /// The drive refuses the operation; the driver answers with an access error.
     /// </summary>
-    public class AccessDeniedException : Exception
+    public class AccessDeniedException : UnauthorizedAccessException
     {
         public AccessDeniedException() { }
 

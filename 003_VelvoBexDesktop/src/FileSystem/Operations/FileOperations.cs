@@ -74,15 +74,9 @@ namespace VelvoBex.Desktop.FileSystem.Operations
                 throw new AccessDeniedException(fileName);
             }
             var name = parts[parts.Length - 1];
-            if (!isDirectory && FilenameHelper.HasIScryptorExtension(name))
+            if (!isDirectory)
             {
-                systemDelegate?.OnFileExtensionNotAllowed(fileName);
-                throw new AccessDeniedException(fileName);
-            }
-            if (!isDirectory && volume.IsDeniedFileExtension(Path.GetExtension(name)))
-            {
-                systemDelegate?.OnDeniedFileExtension(fileName);
-                throw new AccessDeniedException(fileName);
+                CheckFilename(fileName, name);
             }
 
             var directory = GetPath(GetParent(fileName));
@@ -109,6 +103,23 @@ namespace VelvoBex.Desktop.FileSystem.Operations
                 throw;
             }
             PathCache.Current.Add(fileName, physicalPath);
+        }
+
+        /// <summary>
+        /// A file named by the user gets neither the ".ist" extension nor a denied one.
+        /// </summary>
+        private void CheckFilename(string fileName, string name)
+        {
+            if (FilenameHelper.HasIScryptorExtension(name))
+            {
+                systemDelegate?.OnFileExtensionNotAllowed(fileName);
+                throw new AccessDeniedException(fileName);
+            }
+            if (volume.IsDeniedFileExtension(Path.GetExtension(name)))
+            {
+                systemDelegate?.OnDeniedFileExtension(fileName);
+                throw new AccessDeniedException(fileName);
+            }
         }
 
         public virtual void DoOpenFile(Cbfs sender, string fileName, FileSystemRights desiredAccess, FileAttributes attributes,
@@ -190,7 +201,8 @@ namespace VelvoBex.Desktop.FileSystem.Operations
 
         /// <summary>
         /// An encrypted file keeps its extension and gets the new name in the form that the
-        /// settings give; a name that is taken is reported and refused.
+        /// settings give; a name that is taken, or that a new file could not have, is reported
+        /// and refused.
         /// </summary>
         public virtual void DoRenameOrMoveFile(Cbfs sender, CbfsRenameOrMoveFileEventArgs args)
         {
@@ -201,6 +213,10 @@ namespace VelvoBex.Desktop.FileSystem.Operations
             var physicalPath = GetPath(args.FileName);
             var isDirectory = Directory.Exists(physicalPath);
             var newName = Path.GetFileName(args.NewFileName.Replace('\\', '/'));
+            if (!isDirectory)
+            {
+                CheckFilename(args.NewFileName, newName);
+            }
             if (!isDirectory && FilenameHelper.HasIScryptorExtension(physicalPath))
             {
                 newName = GetPhysicalFilename(newName);

@@ -502,10 +502,10 @@ namespace VelvoBex.Desktop.FileSystem.Operations
         private string ConvertPath(string namestreamFileName)
         {
             // Splits on ':'. For example, "\a.txt:meta" gives "\a.txt", mapped through GetPath,
-            // with "meta" appended after a backslash. Any third part, such as a stream type, is
-            // ignored.
+            // with ":meta" appended, the host file's named stream. Any third part, such as a
+            // stream type, is ignored.
             var indexOfSeperator = namestreamFileName.Split(':');
-            return GetPath(indexOfSeperator[0]) + "\\" + indexOfSeperator[1];
+            return GetPath(indexOfSeperator[0]) + ":" + indexOfSeperator[1];
         }
 
         private string GetRealPath(string namestreamPath)

@@ -23,6 +23,15 @@ namespace VelvoBex.Desktop.Locations.Providers
 
         public override bool SyncStatusEnabled => false;
 
+        /// <summary>
+        /// Each folder is named by its own path, as the client names them: "Dropbox" and
+        /// "Dropbox (Acme)" for a business folder.
+        /// </summary>
+        public override string GetName(string path)
+        {
+            return System.IO.Path.GetFileName(path);
+        }
+
         public override List<string> GetPath()
         {
             // The client keeps its folders in info.json: {"personal": {"path": ...}, "business": {...}}.
