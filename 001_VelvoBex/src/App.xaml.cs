@@ -1,5 +1,6 @@
 using System.Windows;
 
+[assembly: System.Reflection.AssemblyVersion("1.0.0.0")]
 [assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]
 
 namespace VelvoBex

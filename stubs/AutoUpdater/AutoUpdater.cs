@@ -1,12 +1,14 @@
 // Stand-in for AutoUpdater.NET (AutoUpdaterDotNET), which no registry here serves: only the
 // members the program calls. Start downloads the update XML (<item><version/><url/></item>),
 // compares the version with the running program's and, when newer, fetches and starts the
-// installer and raises ApplicationExitEvent. Failing to reach the address is logged, no more.
+// installer and raises ApplicationExitEvent, on the SynchronizationContext of Start's caller
+// where there is one. Failing to reach the address is logged, no more.
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 
@@ -24,10 +26,11 @@ namespace AutoUpdaterDotNET
 
         public static void Start(string appCast)
         {
-            Task.Run(() => CheckAsync(appCast, Assembly.GetEntryAssembly()?.GetName().Version));
+            var context = SynchronizationContext.Current;
+            Task.Run(() => CheckAsync(appCast, Assembly.GetEntryAssembly()?.GetName().Version, context));
         }
 
-        private static async Task CheckAsync(string appCast, Version installed)
+        private static async Task CheckAsync(string appCast, Version installed, SynchronizationContext context)
         {
             try
             {
@@ -41,7 +44,8 @@ namespace AutoUpdaterDotNET
                 var installer = Path.Combine(Path.GetTempPath(), Path.GetFileName(url.LocalPath));
                 File.WriteAllBytes(installer, await client.GetByteArrayAsync(url));
                 Process.Start(installer);
-                ApplicationExitEvent?.Invoke();
+                if (context == null) ApplicationExitEvent?.Invoke();
+                else context.Post(o => ApplicationExitEvent?.Invoke(), null);
             }
             catch (Exception e)
             {

@@ -19,9 +19,17 @@ namespace VelvoBex.Commons
         INIT_SERVICE_EXCEPTION = 3102
     }
 
+    /// <summary>
+    /// Failures in talking to the server: the sign-in's own, and the codes that ServerRequest
+    /// gives in place of the server's (600 before sign-in, 610 with no reply, 611 when the
+    /// reply's code can't be read).
+    /// </summary>
     public enum ServerError
     {
-        HW_LOGIN_TimeOut = 3201
+        HW_LOGIN_TimeOut = 3201,
+        NOT_SIGNED_IN = 600,
+        SERVER_UNREACHABLE = 610,
+        SERVER_CODE_UNREADABLE = 611
     }
 
     public static class ErrorConstants

@@ -1,6 +1,7 @@
 using AutoUpdaterDotNET;
 using VelvoBex.Core.Utils;
 using System;
+using System.Configuration;
 using System.Windows.Threading;
 
 namespace VelvoBex.Services
@@ -14,7 +15,7 @@ namespace VelvoBex.Services
         private DispatcherTimer timer;
         public String UpdateXMLPath
         {
-            get { return "https://updates.example/windows_update/windows_update.xml"; }
+            get { return ConfigurationManager.AppSettings["UpdateXMLPath"] ?? "https://updates.example/windows_update/windows_update.xml"; }
         }
         public AutoUpdateService()
         {

@@ -267,7 +267,8 @@ namespace VelvoBex.Core.Connection
             };
 
             var jo = await ServerConnect.RequestPostData(RoutePath_ChangePassword, o.ToString(), true);
-            // Runs before the null check below, so a null reply throws here.
+            // A null reply is replaced first, so that the message can be added to it.
+            jo = jo ?? new JObject();
             if (!jo.ContainsKey("message")) jo.Add("message", "Server or Network Error ");
             if (jo != null
                   && jo.ContainsKey("data")
@@ -410,7 +411,9 @@ namespace VelvoBex.Core.Connection
             }
             else
             {
-                // Here a null reply is not replaced, so it throws instead of returning null.
+                // A null reply is replaced, as on the other routes, so that it is logged and null
+                // is returned.
+                jo = jo ?? new JObject();
                 LogOutHelper.ClientLog.Error("获取语言文件失败，错误码:" + jo.Value<int>("code"));
                 LogOutHelper.ClientLog.Error("获取语言文件失败，错误信息:" + jo.Value<string>("message"));
                 return null;

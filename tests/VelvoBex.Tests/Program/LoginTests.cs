@@ -53,5 +53,18 @@ namespace VelvoBex.Tests.Program
                 }
             }
         }
+
+        [Fact]
+        public async Task UnreachableServerIsToldInTheSignInError()
+        {
+            using (var program = new ProgramFixture())
+            using (new TestKey())
+            {
+                program.Server.Dispose();
+                var reply = await Login();
+                Assert.Equal(610, reply.Value<int>("serverCode"));
+                Assert.Contains("could not be reached", ErrorConstants.GetServerErrorText(610, reply.Value<string>("message")));
+            }
+        }
     }
 }

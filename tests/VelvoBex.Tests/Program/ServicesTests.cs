@@ -59,6 +59,23 @@ namespace VelvoBex.Tests.Program
         }
 
         [Fact]
+        public async Task UnreachableServerGivesNoTextsAndNoPasswordChange()
+        {
+            using (var program = new ProgramFixture())
+            using (new TestKey())
+            {
+                await program.RegisterAsync();
+                Assert.Equal(200, (await ServicesHolder.RESTService.LoginAsync("alice", "pw1", TestKey.Serial, "")).Value<int>("serverCode"));
+                program.Server.Dispose();
+
+                Assert.Null(await ServicesHolder.RESTService.GetMultiLangJson());
+                var reply = await ServicesHolder.RESTService.ChangePasswordAsync("pw1", "pw2");
+                Assert.NotEqual(200, reply.Value<int>("serverCode"));
+                Assert.NotEmpty(reply.Value<string>("message"));
+            }
+        }
+
+        [Fact]
         public async Task RememberedLoginNameIsRestoredAndForgotten()
         {
             using (new ProgramFixture())

@@ -87,9 +87,9 @@ namespace VelvoBex.Views.Login
 
         private void Window_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            if (e.Key == Key.Return && this.IsVisible)
+            if (e.Key == Key.Return && this.IsVisible && btnSignIn.IsEnabled)
             {
-                // Enter submits only while the window is visible.
+                // Enter submits only while the window is visible and no sign-in runs.
                 btnSignIn_Click(null, null);
             }
         }
