@@ -7,6 +7,7 @@ using GalaSoft.MvvmLight.Messaging;
 using GalaSoft.MvvmLight.Threading;
 using log4net.Core;
 using VelvoBex.Commons;
+using VelvoBex.Core.Enitity;
 using VelvoBex.Core.Utils;
 using VelvoBex.Desktop.IO;
 using VelvoBex.Services;
@@ -65,6 +66,7 @@ namespace VelvoBex
                 ServicesHolder.DesktopServices.UnInit();
                 ServicesHolder.DongleService.CloseCurrentDev();
                 ConfigManager.Current.CurrentUserSetting = null;
+                Messenger.Default.Send<UserSetting>(null, Commons.Message.Update.UserSetting_Update);
                 Messenger.Default.Send("App_SignOut", "App_SignOut");
             }
             catch (Exception e)

@@ -149,6 +149,26 @@ namespace VelvoBex.Services
             LocationService.FileSystemService.UpdateEncConfig(isShowEncFileOnly, isEncFileName);
         }
 
+        /// <summary>
+        /// Brings the mounted drive to settings changed on the server: the denied processes and
+        /// file types that it no longer lists are removed, the new ones added, and both switches
+        /// set.
+        /// </summary>
+        public void UpdateUserSetting(UserSetting userSetting)
+        {
+            var fileSystem = LocationService.FileSystemService;
+            var volumeSettings = Core.CoreSetting.VolumeSettings;
+            foreach (var name in volumeSettings.DeniedProcessList.Except(userSetting.ForbiddenAppName).ToList())
+                fileSystem.DeleteDeniedProcess(name);
+            foreach (var name in userSetting.ForbiddenAppName)
+                fileSystem.AddDeniedProcess(name);
+            foreach (var extension in volumeSettings.DeniedFileExtensionList.Except(userSetting.ForbiddenFileExtension).ToList())
+                fileSystem.DeleteDeniedFileExtension(extension);
+            foreach (var extension in userSetting.ForbiddenFileExtension)
+                fileSystem.AddDeniedFileExtension(extension);
+            UpdateEncConfig(userSetting.CBEncryptionFileOnly, userSetting.CBFileNameEncryption);
+        }
+
         public bool IsDeniedFileExtension(string fileExtension)
         {
             // A blank extension, or no denied list, is never denied.

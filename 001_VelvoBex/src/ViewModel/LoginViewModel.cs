@@ -164,10 +164,11 @@ namespace VelvoBex.ViewModel
                                 if (ServicesHolder.DongleService.OnDongleOuted == null)
                                     ServicesHolder.DongleService.OnDongleOuted = HandleOnDongleOuted;
                                 ServicesHolder.DongleService.OpenCurrentDev();
-                                ServicesHolder.SocketService.Open();
                                 // Stored before the message is sent, so receivers that read
-                                // ConfigManager see the new user.
+                                // ConfigManager see the new user, and before the sync starts
+                                // from it.
                                 ConfigManager.Current.CurrentUserSetting = ust;
+                                ServicesHolder.SocketService.Open();
                                 MessengerInstance.Send(ust, Message.Update.UserSetting_Update);
                             }
                         }

@@ -32,6 +32,7 @@ namespace VelvoBex.ViewModel
         /// </summary>
         public PreferencesViewModel()
         {
+            WelcomeTitle = ConfigManager.Current.GetLanguageXMLValue("PreferencesTitle");
         }
 
 

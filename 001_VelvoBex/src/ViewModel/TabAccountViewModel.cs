@@ -3,6 +3,7 @@ using VelvoBex.Commons;
 using VelvoBex.Core.Enitity;
 using VelvoBex.Services;
 using VelvoBex.UserControls;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows;
 
@@ -79,7 +80,8 @@ namespace VelvoBex.ViewModel
 
 
         /// <summary>
-        /// Collapsed by default, and nothing in this class changes it.
+        /// Collapsed by default; Update shows it when the server lets the user customise the
+        /// encryption.
         /// </summary>
         private Visibility _isShowCheckBox = Visibility.Collapsed;
 
@@ -149,13 +151,14 @@ namespace VelvoBex.ViewModel
         public TabAccountViewModel()
         {
             // Reads the settings on creation; later changes arrive through UserSetting_Update.
+            LanguageItems = new ObservableCollection<LanguageItem>(ServicesHolder.LanguageService.GetAvailableLanguages() ?? new List<LanguageItem>());
             Update(ConfigManager.Current.CurrentUserSetting);
             MessengerInstance.Register<UserSetting>(this, Message.Update.UserSetting_Update, Update);
         }
 
         /// <summary>
-        /// Null clears the four text fields to empty strings. The two encryption flags are not
-        /// changed here.
+        /// Null clears the four text fields to empty strings. The two encryption flags are shown
+        /// as the settings hold them, without calling the drive.
         /// </summary>
         public void Update(UserSetting newdata)
         {
@@ -171,6 +174,9 @@ namespace VelvoBex.ViewModel
             Email = newdata.Email;
             License = newdata.LicenseType;
             Company = newdata.CompanyName;
+            IsShowCheckBox = newdata.CBUserCustomiseEncryption ? Visibility.Visible : Visibility.Collapsed;
+            Set(nameof(IsOnlyShowEncFile), ref _isOnlyShowEncFile, newdata.CBEncryptionFileOnly);
+            Set(nameof(IsEncFileName), ref _isEncFileName, newdata.CBFileNameEncryption);
         }
         private ObservableCollection<LanguageItem> _languageItems;
 

@@ -91,20 +91,50 @@ namespace VelvoBex.Tests.Program
         }
 
         [Fact]
-        public async Task ChangedServerSettingsArePublished()
+        public async Task ServerSettingChangesReachTheDriveAndLocalSwitchesStay()
         {
             using (var program = new ProgramFixture())
             using (new TestKey())
             {
                 await SignIn(program);
+                var desktop = ServicesHolder.DesktopServices;
+                var volume = desktop.Core.CoreSetting.VolumeSettings;
+
+                // The account tab's switch, while the server's copy stays as it was.
+                ConfigManager.Current.CurrentUserSetting.CBEncryptionFileOnly = true;
+                desktop.UpdateEncConfig(true, volume.IsEncFileName);
+                Thread.Sleep(6500);
+                Assert.True(ConfigManager.Current.CurrentUserSetting.CBEncryptionFileOnly);
+                Assert.True(volume.IsShowEncFileOnly);
+
                 UserSetting published = null;
                 var receiver = new object();
                 Messenger.Default.Register<UserSetting>(receiver, Message.Update.UserSetting_Update, o => published = o);
-                program.SetAccountValue("alice", "cb_encryption_file_only", true);
+                program.SetAccountValue("alice", "forbidden_file_extension", "exe,bat");
                 WaitFor(() => published != null);
-                Assert.True(published.CBEncryptionFileOnly);
-                Assert.Same(published, ConfigManager.Current.CurrentUserSetting);
                 Messenger.Default.Unregister(receiver);
+                Assert.Same(published, ConfigManager.Current.CurrentUserSetting);
+                // The drive's own list, which its file creation checks.
+                Assert.True(desktop.IsDeniedFileExtension(".bat"));
+                Assert.False(volume.IsShowEncFileOnly);
+            }
+        }
+
+        [Fact]
+        public async Task SignOutClearsTheTabs()
+        {
+            using (var program = new ProgramFixture())
+            using (new TestKey())
+            {
+                await program.RegisterAsync();
+                program.SetAccountValue("alice", "forbidden_file_extension", "exe");
+                Assert.Equal(200, (await new LoginViewModel { LoginName = "alice", Password = "pw1" }.Login()).Value<int>("serverCode"));
+                var blacklists = new TabBlacklistsViewModel();
+                Assert.Equal(new[] { "exe" }, blacklists.FiletypeList);
+
+                new AppBootStrap().Signout();
+                Assert.Null(ConfigManager.Current.CurrentUserSetting);
+                Assert.Empty(blacklists.FiletypeList);
             }
         }
 

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using VelvoBex.Commons;
 using VelvoBex.Desktop.Locations;
+using VelvoBex.Desktop.Locations.Exceptions;
 using VelvoBex.ViewModel;
 
 namespace VelvoBex.Views.Preferences
@@ -25,6 +26,10 @@ namespace VelvoBex.Views.Preferences
                 try
                 {
                     (DataContext as TabFoldersViewModel)?.AddLocation(dialog.SelectedPath);
+                }
+                catch (AddDesktopLocationFailedException ex)
+                {
+                    NotifyBox.ShowErrors(ex.GetType().Name, false, ex.Path);
                 }
                 catch (Exception ex)
                 {
