@@ -39,9 +39,10 @@ namespace VelvoBex.ServiceModel
         private bool SyncSetting()
         {
             var setting = ServicesHolder.RESTService.DownloadSettingAsync().Result;
-            if (setting != null && JsonConvert.SerializeObject(setting) != serverSetting)
+            var json = JsonConvert.SerializeObject(setting);
+            if (setting != null && json != serverSetting)
             {
-                serverSetting = JsonConvert.SerializeObject(setting);
+                serverSetting = json;
                 ConfigManager.Current.CurrentUserSetting = setting;
                 ServicesHolder.DesktopServices.UpdateUserSetting(setting);
                 Messenger.Default.Send(setting, Message.Update.UserSetting_Update);
