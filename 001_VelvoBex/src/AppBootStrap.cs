@@ -90,7 +90,7 @@ namespace VelvoBex
             notifyIcon = new NotifyIcon
             {
                 Icon = new Icon(Path.Combine(RegistryUtils.GetAssemblyFolder(), "tray.ico")),
-                Text = "cloudAshur",
+                Text = "VelvoBex",
                 ContextMenuStrip = menu,
                 Visible = true
             };

@@ -32,7 +32,7 @@ namespace VelvoBex.Tests.Desktop
                 VolumeSettings = new VolumeSettings
                 {
                     DriveLetter = "M:",
-                    Label = "cloudAshur",
+                    Label = "VelvoBex",
                     IsEncFileName = true,
                     LongPathsEnabled = true,
                     DeniedProcessList = new List<string>(),
