@@ -30,7 +30,7 @@ namespace VelvoBex.Services
         {
             AutoUpdater.Start(UpdateXMLPath);
             // The timer is created only once, so a repeated Open runs one more check but never
-            // adds a second timer.
+            // adds a second timer; an Open after Close starts the stopped timer again.
             if (timer == null)
             {
                 timer = new DispatcherTimer() { Interval = TimeSpan.FromSeconds(30) };
@@ -38,8 +38,8 @@ namespace VelvoBex.Services
                 {
                     AutoUpdater.Start(UpdateXMLPath);
                 };
-                timer.Start();
             }
+            timer.Start();
         }
 
         /// <summary>

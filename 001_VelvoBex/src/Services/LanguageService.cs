@@ -71,6 +71,7 @@ namespace VelvoBex.Services
                     }
                     catch (Exception e)
                     {
+                        LogOutHelper.ClientLog.Error("写code lang json 文件失败", e);
                         try
                         {
                             if (!Directory.Exists(String.Format("{0}/language", ConfigManager.IstLocalDir)))
@@ -78,12 +79,13 @@ namespace VelvoBex.Services
                                 Directory.CreateDirectory(String.Format("{0}/language", ConfigManager.IstLocalDir));
                             }
                             // If the first write fails, the text goes to a sibling file whose name
-                            // ends in "1" (code_lang.json1). Errors from this write are ignored.
+                            // ends in "1" (code_lang.json1), which GetCodeLangMsg reads when the
+                            // first file cannot be read.
                             File.WriteAllText(CODE_LANG_FILE_PATH + 1, json);
                         }
                         catch (Exception as2)
                         {
-
+                            LogOutHelper.ClientLog.Error("写code lang json 备用文件失败", as2);
                         }
                     }
                 }
@@ -112,9 +114,9 @@ namespace VelvoBex.Services
                     catch (Exception e)
                     {
                         LogOutHelper.ClientLog.Error("获取code lang读文件", e);
-                        // This is a single retry. If it fails too, json stays null and the method
-                        // returns null.
-                        try { json = System.IO.File.ReadAllText(CODE_LANG_FILE_PATH); } catch (Exception) { }
+                        // The retry reads the sibling file that a failed write leaves. If it fails
+                        // too, json stays null and the method returns null.
+                        try { json = System.IO.File.ReadAllText(CODE_LANG_FILE_PATH + 1); } catch (Exception) { }
                     }
                 }
 

@@ -27,6 +27,7 @@ namespace VelvoBex.Services
         /// queue exists.
         /// </summary>
         private ConcurrentQueue<Parameters> ServerLogQueue { get; set; }
+        private readonly object serverLogQueueLock = new object();
 
         public int UserID
         {
@@ -92,12 +93,15 @@ namespace VelvoBex.Services
 
         public void AddServerLog(Parameters item)
         {
-            if (ServerLogQueue == null)
+            lock (serverLogQueueLock)
             {
-                ServerLogQueue = new ConcurrentQueue<Parameters>();
-                // The first call creates the queue and registers the periodic drain under
-                // "RESTAddServerLog". Later calls only enqueue.
-                SingleTaskService.Add(new SingleTaskKey("RESTAddServerLog", 1, 0), HandleSendServerLog);
+                if (ServerLogQueue == null)
+                {
+                    ServerLogQueue = new ConcurrentQueue<Parameters>();
+                    // The first call creates the queue and registers the periodic drain under
+                    // "RESTAddServerLog". Later calls only enqueue.
+                    SingleTaskService.Add(new SingleTaskKey("RESTAddServerLog", 1, 0), HandleSendServerLog);
+                }
             }
             ServerLogQueue.Enqueue(item);
         }

@@ -75,11 +75,10 @@ namespace VelvoBex.ViewModel
 
         public void OnDongleEncModeException(string filename, string fileEncMode, string dongleEncMode)
         {
-            // Only names ending in ".ist" are changed, but Replace then drops every ".ist" in the
-            // name, so "a.doc.ist" is shown as "a.doc".
+            // Only the ".ist" at the end is dropped, so "a.ist.doc.ist" is shown as "a.ist.doc".
             if (filename?.EndsWith(".ist") == true)
             {
-                filename = filename.Replace(".ist", "");
+                filename = filename.Substring(0, filename.Length - ".ist".Length);
             }
             NotifyBox.ShowErrors("DongleEncModeException", true, filename + ", ", true);
         }
@@ -213,34 +212,48 @@ namespace VelvoBex.ViewModel
 
                     Task.Factory.StartNew(() =>
                     {
-                        // This counts attempts, not milliseconds. Each failed open waits one
-                        // second, so there are at most 60000 tries.
-                        int limitTime = 60000;
-                        while (limitTime > 0)
+                        SecFile f = null;
+                        try
                         {
-                            FileStream fIn = null;
-                            try
+                            // This counts attempts, not milliseconds. Each failed open waits one
+                            // second, so there are at most 60000 tries.
+                            int limitTime = 60000;
+                            while (limitTime > 0)
                             {
-                                // This open is only a probe and is closed right away in finally.
-                                // It repeats until opening no longer raises IOException.
-                                fIn = SecFile.GenerateFileSteam(ppath, FileMode.Open, FileSystemRights.Read, FileShare.ReadWrite, FileAttributes.Normal);
-                                break;
+                                FileStream fIn = null;
+                                try
+                                {
+                                    // This open is only a probe and is closed right away in finally.
+                                    // It repeats until opening no longer raises IOException.
+                                    fIn = SecFile.GenerateFileSteam(ppath, FileMode.Open, FileSystemRights.Read, FileShare.ReadWrite, FileAttributes.Normal);
+                                    break;
+                                }
+                                catch (IOException)
+                                {
+                                    limitTime--;
+                                    Thread.Sleep(1000);
+                                }
+                                finally
+                                {
+                                    fIn?.Close();
+                                }
                             }
-                            catch (IOException)
-                            {
-                                limitTime--;
-                                Thread.Sleep(1000);
-                            }
-                            finally
-                            {
-                                fIn?.Close();
-                            }
+                            // Sharing allows other handles to read, write or delete the file while it
+                            // is being encrypted.
+                            f = new SecFile(ppath, FileMode.Open, FileSystemRights.Read, FileShare.Read | FileShare.Write | FileShare.Delete, FileAttributes.Normal, ServicesHolder.DesktopServices.Core);
+                            f.Crypt(ppath, true, false, null, progress, default(CancellationToken));
                         }
-                        // Sharing allows other handles to read, write or delete the file while it
-                        // is being encrypted.
-                        SecFile f = new SecFile(ppath, FileMode.Open, FileSystemRights.Read, FileShare.Read | FileShare.Write | FileShare.Delete, FileAttributes.Normal, ServicesHolder.DesktopServices.Core);
-                        f.Crypt(ppath, true, false, null, progress, default(CancellationToken));
-                        f.CloseFile(false);
+                        catch (Exception e)
+                        {
+                            LogOutHelper.ClientLog.Error("OnPlainTextFileCreating", e);
+                        }
+                        finally
+                        {
+                            // The file is closed and the window closed whether or not the
+                            // encryption succeeded, so ShowDialog always returns.
+                            f?.CloseFile(false);
+                            DispatcherHelper.CheckBeginInvokeOnUI(() => { if (w.IsVisible) w.Close(); });
+                        }
                     });
                     w.ShowDialog();
                 });

@@ -55,6 +55,7 @@ namespace VelvoBex.Views.Login
                 this.txtFirstName.Text = "";
                 this.txtLastName.Text = "";
                 this.txtPIN.Text = "";
+                this.txtPhone.Text = "";
                 this.txtDevice.Text = "";
                 this.txtLicense.Text = "";
                 this.txtExistEmail.Text = "";
