@@ -135,10 +135,10 @@ namespace VelvoBex.Core.Connection
             // before any token exists; calls made after sign-in pass true.
             var jo = await ServerConnect.RequestPostData(RoutePath_SingIn, o.ToString(), false);
 
-            // Indexing "status" throws if "data" is present but has no "status" key.
+            // A "data" without "status" is not a success, so it takes the error branch.
             if (jo != null
                     && jo.ContainsKey("data")
-                    && jo.Value<JToken>("data")["status"].ToString() == "success")
+                    && jo.Value<JToken>("data")["status"]?.ToString() == "success")
             {
                 var data = jo["data"];
                 // Stores the token on ServerConnect, so calls passing true after this one use it.
@@ -194,7 +194,7 @@ namespace VelvoBex.Core.Connection
 
             if (jo != null
                   && jo.ContainsKey("data")
-                  && jo.Value<JToken>("data")["status"].ToString() == "success")
+                  && jo.Value<JToken>("data")["status"]?.ToString() == "success")
             {
                 jo.Add("serverCode", 200);
             }
@@ -272,7 +272,7 @@ namespace VelvoBex.Core.Connection
             if (!jo.ContainsKey("message")) jo.Add("message", "Server or Network Error ");
             if (jo != null
                   && jo.ContainsKey("data")
-                  && jo.Value<JToken>("data")["status"].ToString() == "success")
+                  && jo.Value<JToken>("data")["status"]?.ToString() == "success")
             {
                 jo.Add("serverCode", 200);
             }
@@ -328,7 +328,7 @@ namespace VelvoBex.Core.Connection
 
             if (jo != null
                && jo.ContainsKey("data")
-               && jo.Value<JToken>("data")["status"].ToString() == "success")
+               && jo.Value<JToken>("data")["status"]?.ToString() == "success")
             {
                 jo.Add("serverCode", 200);
             }
@@ -371,7 +371,7 @@ namespace VelvoBex.Core.Connection
 
             if (jo != null
                && jo.ContainsKey("data")
-               && jo.Value<JToken>("data")["status"].ToString() == "success")
+               && jo.Value<JToken>("data")["status"]?.ToString() == "success")
             {
                 jo.Add("serverCode", 200);
             }
@@ -405,7 +405,7 @@ namespace VelvoBex.Core.Connection
 
             if (jo != null
                 && jo.ContainsKey("data")
-                && jo.Value<JToken>("data")["status"].ToString() == "success")
+                && jo.Value<JToken>("data")["status"]?.ToString() == "success")
             {
                 return jo.Value<JObject>("data").Value<JObject>("lang").ToString();
             }

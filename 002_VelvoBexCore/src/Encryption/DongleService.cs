@@ -104,15 +104,17 @@ namespace VelvoBex.Core.Encryption
 
             if (r)
             {
-                checkClSource = new CancellationTokenSource();
+                // Each watcher keeps its own source, so a later Open cannot revive one that Close
+                // cancelled, and one cancelled while it waits raises nothing.
+                var source = checkClSource = new CancellationTokenSource();
 
                 Task.Factory.StartNew(async () =>
                 {
-                    while (!checkClSource.IsCancellationRequested) {
+                    while (!source.IsCancellationRequested) {
                         await Task.Delay(CheckStatusMilSec);
                         lock (devNameLock)
                         {
-                            if (!string.IsNullOrWhiteSpace(CurrentDev) && string.IsNullOrWhiteSpace(DongleSDKWrapper.GetSn(CurrentDev)))
+                            if (!source.IsCancellationRequested && !string.IsNullOrWhiteSpace(CurrentDev) && string.IsNullOrWhiteSpace(DongleSDKWrapper.GetSn(CurrentDev)))
                             {
                                 var timekeep = OnDongleOuted;
                                 // With no subscriber the watcher stops silently, so handlers must
@@ -124,7 +126,7 @@ namespace VelvoBex.Core.Encryption
                             }
                         }
                     }
-                }, checkClSource.Token);
+                }, source.Token);
             }
             return r;
         }
@@ -162,13 +164,19 @@ namespace VelvoBex.Core.Encryption
                 if (r == 1u)
                 {
                     // 维护devname
-                    CurrentDev = devcmd ?? "";
+                    lock (devNameLock)
+                    {
+                        CurrentDev = devcmd ?? "";
+                    }
 
                     return r;
                 }
                 else
                 {
-                    CurrentDev = "";
+                    lock (devNameLock)
+                    {
+                        CurrentDev = "";
+                    }
 
                     return r;
                 }

@@ -201,6 +201,10 @@ namespace VelvoBex.Core.Encryption
                     }
 
                     result = DongleService.Current.EncryptData(input_count, InputBuffer, OutputBuffer);
+                    if (!result)
+                    {
+                        return result;
+                    }
                     Stream.Seek(newPos, SeekOrigin.Begin);
                     Stream.Write(OutputBuffer, 0, input_count);
 

@@ -10,7 +10,7 @@ namespace VelvoBex.Core.Enitity
     {
         public Parameters()
         {
-            T = EnvironmentUtils.GetUTCTimeCache().ToString(@"dd/MM/yyyy HH:mm:ss");
+            T = EnvironmentUtils.GetUTCTimeCache().ToString(@"dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
             I = EnvironmentUtils.Remote_IP;
         }
 
@@ -34,7 +34,7 @@ namespace VelvoBex.Core.Enitity
         {
             A = action;
             I = EnvironmentUtils.Remote_IP;
-            T = time.ToString(@"dd/MM/yyyy HH:mm:ss");
+            T = time.ToString(@"dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
             if (reserved != null)
             {
                 V = reserved.Replace("\\", "/");

@@ -25,34 +25,37 @@ namespace VelvoBex.Core.Service
         }
 
         /// <summary>
-        /// The null checks here are not locked, so concurrent first calls could each create a
-        /// dictionary or timer.
+        /// The null checks run under lockTimer, so concurrent first calls create one dictionary
+        /// and one timer.
         /// </summary>
         public static void Add(SingleTaskKey key,Func<bool> func)
         {
-            if (funcsDic == null)
+            lock (lockTimer)
             {
-                funcsDic = new ConcurrentDictionary<SingleTaskKey, Func<bool>>();
-                
-            }
-
-            if (timer == null)
-            {
-                // Fires every second, so a task's period is counted in ticks of one second.
-                timer = new Timer(HanldeTimerExecute, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
-            }
-
-            // 如果插入的项目存在相同名称，就会取消这个插入操作
-            foreach (var p in funcsDic)
-            {
-                if (p.Key.Name == key.Name)
+                if (funcsDic == null)
                 {
-                    return;
+                    funcsDic = new ConcurrentDictionary<SingleTaskKey, Func<bool>>();
+                    
                 }
-            }
-            if (!funcsDic.TryAdd(key, func))
-            {
-                funcsDic.TryAdd(key, func);
+
+                if (timer == null)
+                {
+                    // Fires every second, so a task's period is counted in ticks of one second.
+                    timer = new Timer(HanldeTimerExecute, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+                }
+
+                // 如果插入的项目存在相同名称，就会取消这个插入操作
+                foreach (var p in funcsDic)
+                {
+                    if (p.Key.Name == key.Name)
+                    {
+                        return;
+                    }
+                }
+                if (!funcsDic.TryAdd(key, func))
+                {
+                    funcsDic.TryAdd(key, func);
+                }
             }
         }
 

@@ -73,8 +73,8 @@ namespace VelvoBex.Core.Setting
 				return Create<T>();
 		}
 		/// <summary>
-		/// Returns false rather than throwing when the Id getter throws, the file is absent, or
-		/// deserialization fails.
+		/// Returns false rather than throwing when the Id getter throws, the file is absent or holds
+		/// no settings, or deserialization fails.
 		/// </summary>
 		public static bool TryLoad<T>(out T settings)
             where T : ISettings, new()
@@ -106,7 +106,8 @@ namespace VelvoBex.Core.Setting
 			        Formatting = Newtonsoft.Json.Formatting.None
 			    });
 			    settings = t;
-				return true;
+				// An empty file or a JSON null gives no settings, so Load creates the default.
+				return t != null;
 			}
 			catch (Exception)
 			{

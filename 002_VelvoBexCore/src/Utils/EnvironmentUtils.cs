@@ -143,6 +143,7 @@ namespace VelvoBex.Core.Utils
 			// Waits up to five seconds; if no fix arrives the returned coordinate is Unknown.
 			watcher.TryStart(false, TimeSpan.FromMilliseconds(5000));
 			var coord = watcher.Position.Location;
+			watcher.Dispose();
 			return coord;
 		}
 

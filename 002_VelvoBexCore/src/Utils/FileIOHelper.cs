@@ -52,10 +52,11 @@ namespace VelvoBex.Core.Utils
 		}
 
 		/// <summary>
-		/// Pack 1 matches the native 32-bit layout of this struct; changing field order or packing
-		/// breaks marshalling.
+		/// The default packing matches the native 64-bit layout of this struct, which this AnyCPU
+		/// program gets on 64-bit Windows (32-bit Windows packs it to 1); changing field order or
+		/// packing breaks marshalling.
 		/// </summary>
-		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto, Pack = 1)]
+		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
 		public struct SHFILEOPSTRUCT
 		{
 			/// <summary>

@@ -21,8 +21,10 @@ namespace VelvoBex.Core.Utils
                 var curkey = Registry.CurrentUser;
                 // Only the first character, upper-cased, names the key, so "e:\" and "E" both map
                 // to the key "E". An empty driveletter throws from First() and is logged.
-                var subkey = curkey.CreateSubKey($@"SOFTWARE\Classes\Applications\Explorer.exe\Drives\{driveletter.ToUpper().First()}\DefaultIcon");
-                subkey.SetValue(string.Empty, path);
+                using (var subkey = curkey.CreateSubKey($@"SOFTWARE\Classes\Applications\Explorer.exe\Drives\{driveletter.ToUpper().First()}\DefaultIcon"))
+                {
+                    subkey.SetValue(string.Empty, path);
+                }
 
                 //通知windows系统刷新图标缓存
                 ShellInteropUtils.RefreshIconCache();
@@ -59,6 +61,7 @@ namespace VelvoBex.Core.Utils
                         }
                     }
                 }
+                driveKey.Close();
 
                 // Deletion happens after enumeration so that subkeys are not removed while
                 // GetSubKeyNames results are being walked. DefaultIcon must go first because

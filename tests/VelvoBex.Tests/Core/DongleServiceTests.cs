@@ -1,3 +1,5 @@
+using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using VelvoBex.Core.Encryption;
 using Xunit;
@@ -53,6 +55,40 @@ namespace VelvoBex.Tests.Core
             Assert.Equal("xts", dongle.GetEncMode());
             Assert.Equal(100, dongle.GetLoginStatus());
             Assert.False(dongle.EncryptData(4, new byte[4], new byte[4]));
+        }
+
+        [Fact]
+        public async Task KeyReopenedAfterCloseIsWatchedOnce()
+        {
+            var dongle = DongleService.Current;
+            var handler = dongle.OnDongleOuted;
+            int outs = 0;
+            dongle.OnDongleOuted = (s, e) => Interlocked.Increment(ref outs);
+            try
+            {
+                using (var key = new TestKey())
+                {
+                    // Watchers left running by earlier tests see the key go and end.
+                    File.Move(key.FilePath, key.FilePath + ".out");
+                    await Task.Delay(5500);
+                    File.Move(key.FilePath + ".out", key.FilePath);
+                    outs = 0;
+
+                    dongle.OpenCurrentDev();
+                    await Task.Delay(500);
+                    dongle.CloseCurrentDev();
+                    await dongle.GetDevNumAsync();
+                    dongle.OpenCurrentDev();
+                    File.Delete(key.FilePath);
+                    await Task.Delay(6500);
+                    Assert.Equal(1, outs);
+                }
+            }
+            finally
+            {
+                dongle.CloseCurrentDev();
+                dongle.OnDongleOuted = handler;
+            }
         }
 
         [Fact]

@@ -79,6 +79,26 @@ namespace VelvoBex.Tests.Core
         }
 
         [Fact]
+        public void KeyFailingInAWriteLeavesTheFileAsItWas()
+        {
+            using (var key = new TestKey())
+            using (var stream = NewFileWithHeader())
+            {
+                Assert.True(EncryptionService.EncryptAndWrite(0, 8192, Enumerable.Repeat((byte)1, 8192).ToArray(), stream));
+                stream.Seek(0, SeekOrigin.Begin);
+                var before = new byte[stream.Length];
+                stream.Read(before, 0, before.Length);
+
+                File.WriteAllText(key.FilePath, key.Read().Replace("locked=0", "locked=1"));
+                Assert.False(EncryptionService.EncryptAndWrite(0, 8192, new byte[8192], stream));
+                stream.Seek(0, SeekOrigin.Begin);
+                var after = new byte[stream.Length];
+                stream.Read(after, 0, after.Length);
+                Assert.Equal(before, after);
+            }
+        }
+
+        [Fact]
         public void NoKeyRefusesToEncrypt()
         {
             TestKey.Unplug();

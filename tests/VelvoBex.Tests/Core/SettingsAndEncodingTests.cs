@@ -24,6 +24,9 @@ namespace VelvoBex.Tests.Core
 
             SettingsStorage.Init(dir, "alice");
             Assert.False(SettingsStorage.IsFirstUse);
+
+            File.WriteAllText(Path.Combine(dir, "alice", new VolumeSettings().Id), "null");
+            Assert.NotNull(SettingsStorage.Load<VolumeSettings>());
         }
 
         [Fact]

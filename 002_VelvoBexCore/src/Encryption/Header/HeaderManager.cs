@@ -110,9 +110,11 @@ namespace VelvoBex.Core.Encryption.Header
             stream.Read(byteHeaderPlain, 0, byteHeaderPlain.Length);
             var headerPlainText = Encoding.UTF8.GetString(byteHeaderPlain);
             // Six lines written with a trailing '\n' split into 7 parts, with the zero padding in
-            // the last part; any other count falls back to the defaults below.
+            // the last part; any other count, or a first or second line without '=', falls back
+            // to the defaults below.
             var headerParameters = headerPlainText?.Split('\n');
-            if (headerParameters != null && headerParameters.Length == 7)
+            if (headerParameters != null && headerParameters.Length == 7
+                && headerParameters[0].Contains("=") && headerParameters[1].Contains("="))
             {
                 // Only the first two lines are parsed, by position, so the filename flag must stay
                 // first and the encrypt mode second.

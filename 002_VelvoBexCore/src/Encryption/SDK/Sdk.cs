@@ -162,10 +162,14 @@ namespace VelvoBex.Core.Encryption.SDK
         /// </summary>
         public static int Init()
         {
-            // Init and UnInit take no lock, so they run alongside any call that is in progress.
+            // Init and UnInit take the lock too, so they never tear the SDK down under a call
+            // that is in progress.
             try
             {        
-                return DongleSDK.InitBridgeDev_MyAPI();
+                lock (sdkLock)
+                {
+                    return DongleSDK.InitBridgeDev_MyAPI();
+                }
             }
             catch (Exception ex)
             {
@@ -180,7 +184,10 @@ namespace VelvoBex.Core.Encryption.SDK
         {
             try
             {
-                return DongleSDK.UnInitBridgeDev_MyAPI();
+                lock (sdkLock)
+                {
+                    return DongleSDK.UnInitBridgeDev_MyAPI();
+                }
             }
             catch (Exception ex)
             {
@@ -270,8 +277,8 @@ namespace VelvoBex.Core.Encryption.SDK
                     if (0 != ret)
                     {
                         LogOutHelper.ClientLog.Error("调用SDK OpenDev_QJAPI 失败，返回错误码" + ret);
-                        // An early return here, or after a failed transform, leaves fd without
-                        // CloseDev being called.
+                        // Nothing was opened, so there is nothing to close; a failed transform
+                        // below closes the device before it returns.
                         return ret;
                     }
                     //加密
@@ -284,6 +291,7 @@ namespace VelvoBex.Core.Encryption.SDK
                     {
                         LogOutHelper.ClientLog.Error("调用SDK EncryptData_MyAPI 失败，返回错误码" + ret);
                         LogOutHelper.ClientLog.Error(string.Format("调用SDK EncryptData_MyAPI 失败，参数为dataLenght={0} inputData={1}", dataLenght, inputData));
+                        DongleSDK.CloseDev_QJAPI(ref fd);
                         return ret;
                     }
 
@@ -508,6 +516,7 @@ namespace VelvoBex.Core.Encryption.SDK
                     {
                         LogOutHelper.ClientLog.Error("调用SDK EncryptData32Byte_MyAPI 失败，返回错误码" + ret);
                         LogOutHelper.ClientLog.Error(string.Format("调用SDK EncryptData32Byte_MyAPI 失败，参数为dataLenght={0} inputData={1}", dataLenght, inputData));
+                        DongleSDK.CloseDev_QJAPI(ref fd);
                         return ret;
                     }
 
