@@ -1,7 +1,7 @@
 // Stand-in for AlphaFS (Alphaleonis.Win32.Filesystem), which calls kernel32 and so works only on
 // Windows. It holds only the members that this project calls and hands each on to System.IO.
 // Linux has no alternate data streams: a named stream "file:stream" is kept as a file of that
-// name beside its host, and none are listed.
+// name beside its host, and listed from there.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -46,7 +46,15 @@ namespace Alphaleonis.Win32.Filesystem
             return info.Exists ? new FileSystemEntryInfo(info) : null;
         }
 
-        public static IEnumerable<AlternateDataStreamInfo> EnumerateAlternateDataStreams(string path) => new AlternateDataStreamInfo[0];
+        public static IEnumerable<AlternateDataStreamInfo> EnumerateAlternateDataStreams(string path)
+        {
+            var prefix = System.IO.Path.GetFileName(path) + ":";
+            foreach (var stream in new DirectoryInfo(System.IO.Path.GetDirectoryName(path)).EnumerateFiles())
+            {
+                if (stream.Name.StartsWith(prefix, StringComparison.Ordinal))
+                    yield return new AlternateDataStreamInfo(stream.Length, stream.Name.Substring(prefix.Length));
+            }
+        }
     }
 
     public static class Directory
@@ -110,6 +118,12 @@ namespace Alphaleonis.Win32.Filesystem
 
     public class AlternateDataStreamInfo
     {
+        internal AlternateDataStreamInfo(long size, string streamName)
+        {
+            Size = size;
+            StreamName = streamName;
+        }
+
         public long Size { get; }
         public string StreamName { get; }
     }

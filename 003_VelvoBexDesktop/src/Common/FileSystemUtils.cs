@@ -35,12 +35,13 @@ namespace VelvoBex.Desktop.Common
         }
 
         /// <summary>
-        /// Copies at most what the source holds after srcOffset.
+        /// Copies at most what the source holds after srcOffset, nothing from past its end.
         /// </summary>
         public static void CopyByteArrayTo(byte[] src, int srcOffset, long count, IntPtr dest, int destOffset)
         {
             var length = (int)Math.Min(count, Math.Max(0, src.Length - srcOffset));
-            Marshal.Copy(src, srcOffset, dest + destOffset, length);
+            if (length > 0)
+                Marshal.Copy(src, srcOffset, dest + destOffset, length);
         }
 
         public static bool IsReparsePoint(FileAttributes attributes)

@@ -226,13 +226,16 @@ namespace VelvoBex.Desktop.FileSystem
                 {
                     operations.DoUnmount(this);
                 }
-                DesktopLocationManager.Instance.LocationChanged -= Instance_LocationChanged;
-                DesktopLocationManager.Instance.FileSystemItemChanged -= Instance_FileSystemItemChanged;
             }
             catch (Exception exc)
             {
                 FireFileSystemExceptionDelegate(exc);
                 LogOutHelper.ClientLog.Error("CBUnmount ", exc);
+            }
+            finally
+            {
+                DesktopLocationManager.Instance.LocationChanged -= Instance_LocationChanged;
+                DesktopLocationManager.Instance.FileSystemItemChanged -= Instance_FileSystemItemChanged;
             }
             enumCallBack = Callback.Unmount;
         }
@@ -254,6 +257,9 @@ namespace VelvoBex.Desktop.FileSystem
             {
                 FireFileSystemExceptionDelegate(exc);
                 LogOutHelper.ClientLog.Error("CBGetVolumeSize ", exc);
+                e.ResultCode = exc is CBFSConnectCustomException
+                    ? (exc as CBFSConnectCustomException).ErrorCode
+                    : CBFSUtils.ExceptionToErrorCode(exc);
             }
             finally
             {
@@ -262,7 +268,8 @@ namespace VelvoBex.Desktop.FileSystem
         }
 
         /// <summary>
-        /// The label starts empty, so an empty name is returned and logged when the lookup throws.
+        /// The label starts empty, so an empty name is logged when the lookup throws, and the
+        /// failure is returned as the result code.
         /// </summary>
         private void CBGetVolumeLabel(object sender, CbfsGetVolumeLabelEventArgs e)
         {
@@ -279,6 +286,9 @@ namespace VelvoBex.Desktop.FileSystem
             {
                 FireFileSystemExceptionDelegate(exception);
                 LogOutHelper.ClientLog.Error("CBGetVolumeLabel ", exception);
+                e.ResultCode = exception is CBFSConnectCustomException
+                    ? (exception as CBFSConnectCustomException).ErrorCode
+                    : CBFSUtils.ExceptionToErrorCode(exception);
             }
             finally
             {
@@ -302,6 +312,9 @@ namespace VelvoBex.Desktop.FileSystem
             {
                 FireFileSystemExceptionDelegate(exception);
                 LogOutHelper.ClientLog.Error("SetVolumeLabel ", exception);
+                e.ResultCode = exception is CBFSConnectCustomException
+                    ? (exception as CBFSConnectCustomException).ErrorCode
+                    : CBFSUtils.ExceptionToErrorCode(exception);
             }
             finally
             {

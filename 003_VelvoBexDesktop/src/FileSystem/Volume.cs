@@ -50,6 +50,7 @@ namespace VelvoBex.Desktop.FileSystem
 
         private void MountInThread()
         {
+            Exception mountError = null;
             Thread mountingThread = new Thread(
                 delegate()
                 {
@@ -75,6 +76,7 @@ namespace VelvoBex.Desktop.FileSystem
                         catch (Exception e)
                         {
                             LogOutHelper.ClientLog.Error("Volume mount 线程错误", e);
+                            mountError = e;
                             // On any failure during creation, mounting or process setup the
                             // half-made storage is removed so the next attempt starts fresh;
                             // errors from the removal are ignored.
@@ -105,6 +107,11 @@ namespace VelvoBex.Desktop.FileSystem
                     throw new VolumeMountTimedOutExcpetion();
                 }
                 Thread.Sleep(1000);
+            }
+            // A failure on the worker thread fails the mount here, on the caller's thread.
+            if (mountError != null)
+            {
+                throw mountError;
             }
             /*
              * Add mounting point
@@ -240,6 +247,7 @@ namespace VelvoBex.Desktop.FileSystem
                 }
                 RegistryUtils.UnsetDefaultDriveIcon(_volumeSettings.DriverIconPath);
                 fileSystem = null;
+                _mountState = MountState.Unmounted;
                 throw ex;
             }
             

@@ -60,7 +60,7 @@ namespace VelvoBex.Desktop.IO
 
         /// <summary>
         /// Decided once from the extension of the path given at construction and cached in
-        /// _encrypted. A later change to FullPath does not re-evaluate it.
+        /// _encrypted. Only Crypt, which rebinds the object to its counterpart, re-evaluates it.
         /// </summary>
         public override bool IsEncrypted
         {
@@ -136,7 +136,7 @@ namespace VelvoBex.Desktop.IO
 
 
                 // Only reached when opening succeeded. On an exception the error is logged and
-                // Stream may stay null, so callers must cope with that.
+                // passed on, so no half-opened file is handed out.
                 lock (lockListObj)
                 {
                     ListCache.Add(this);
@@ -145,6 +145,7 @@ namespace VelvoBex.Desktop.IO
             catch (Exception ex)
             {
                 LogOutHelper.ClientLog.Error("生成错误stream", ex);
+                throw;
             }
         }
 
@@ -304,6 +305,8 @@ namespace VelvoBex.Desktop.IO
                 Stream = null;
                 File.Delete(FullPath);
                 FullPath = newFile.FullPath;
+                _encrypted = null;
+                Header = newFile.Header;
                 needReloadNewStream = true;
             }
             catch (OperationCanceledException)

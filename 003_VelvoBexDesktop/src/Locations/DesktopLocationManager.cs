@@ -128,7 +128,7 @@ namespace VelvoBex.Desktop.Locations
                 // Returns a sorted copy; callers can change the list without touching the cache.
                 var result = _locationsCaches.Values.ToList();
                 if (result.Count > 0)
-                    result.Sort((o1, o2) => o1.Name != null ? (o2.Name != null ? o1.Name.CompareTo(o2.Name) : -1) : 1);
+                    result.Sort((o1, o2) => o1.Name != null ? (o2.Name != null ? o1.Name.CompareTo(o2.Name) : -1) : (o2.Name != null ? 1 : 0));
                 return result;
             }
         }
@@ -252,10 +252,16 @@ namespace VelvoBex.Desktop.Locations
 
         /// <summary>
         /// Rebuilds the cache from new settings; unlike the constructor it does not refresh
-        /// provider names, and the handlers on the old items stay attached.
+        /// provider names. The old items and settings are detached first.
         /// </summary>
         public void Update(CoreSetting core, DesktopLocationSettings locationSettings)
         {
+            foreach (DesktopLocation item in _locationsCaches.Values)
+            {
+                item.PropertyChanged -= Item_PropertyChanged;
+                item.FileSystemItemChanged -= Item_FileSystemItemChanged;
+            }
+            Core.Resetted -= Core_Resetted;
             Core = core;
             _locationSettings = locationSettings;
             _locationsCaches = _locationSettings.StoredDesktopLocations.ToDictionary(o => o.Path);
@@ -371,14 +377,14 @@ namespace VelvoBex.Desktop.Locations
         }
 
         /// <summary>
-        /// Timer callback: flips Disable to follow whether the folder exists and refreshes the
-        /// drive root only when the flag changes; returning true keeps it scheduled.
+        /// Timer callback: sets Disable while the folder is missing and refreshes the drive root
+        /// only when the flag changes; returning true keeps it scheduled.
         /// </summary>
         public bool RefreshLocations()
         {
             foreach (var item in StoredDesktopLocations)
             {
-                if (item.PathExists)
+                if (!item.PathExists)
                 {
                     if (!item.Disable)
                     {

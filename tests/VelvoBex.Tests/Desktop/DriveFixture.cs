@@ -199,7 +199,12 @@ namespace VelvoBex.Tests.Desktop
             Record("OnPlainTextFileCreating " + Path.GetFileName(physicalPath));
             return false;
         }
-        public void OnVolumeMounted() => Record("OnVolumeMounted");
+        public bool FailOnMount { get; set; }
+        public void OnVolumeMounted()
+        {
+            Record("OnVolumeMounted");
+            if (FailOnMount) throw new IOException("mount refused");
+        }
         public void OnVolumeUnmounted() => Record("OnVolumeUnmounted");
         public void OnItemFailedToCreateInRoot(string virtualPath, string processName, bool isDirectory) => Record("OnItemFailedToCreateInRoot " + virtualPath);
         public void OnFileExtensionNotAllowed(string virtualPath) => Record("OnFileExtensionNotAllowed " + virtualPath);

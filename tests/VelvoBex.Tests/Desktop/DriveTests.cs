@@ -27,6 +27,18 @@ namespace VelvoBex.Tests.Desktop
         }
 
         [Fact]
+        public void MountFailingInTheDriverFailsTheMount()
+        {
+            using (var drive = new DriveFixture(mount: false))
+            {
+                drive.Delegate.FailOnMount = true;
+                Assert.Throws<IOException>(() => drive.App.MountVolume());
+                Assert.False(drive.App.FileSystemService.IsVolumeMounted);
+                drive.App.UnMountVolume();
+            }
+        }
+
+        [Fact]
         public void FileWrittenOnTheDriveIsStoredEncryptedAndReadsBack()
         {
             using (var drive = new DriveFixture())
@@ -132,6 +144,9 @@ namespace VelvoBex.Tests.Desktop
                 var opened = drive.Driver.Open(@"\Docs\a.txt:Zone.Identifier");
                 Assert.Equal(Data(300), drive.Driver.Read(@"\Docs\a.txt:Zone.Identifier", opened.FileContext, 0, 1000));
                 drive.Driver.Close(@"\Docs\a.txt:Zone.Identifier", opened.FileContext);
+
+                Assert.Equal(300, drive.Driver.GetInfo(@"\Docs\a.txt:Zone.Identifier").Size);
+                Assert.False(drive.Driver.GetInfo(@"\Docs\a.txt:none").FileExists);
             }
         }
 

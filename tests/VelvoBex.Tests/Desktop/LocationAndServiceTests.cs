@@ -29,6 +29,13 @@ namespace VelvoBex.Tests.Desktop
                 Assert.Throws<AddDesktopLocationFolderIsParentFolderOfExistingException>(() => manager.AddCustomDesktopLocation(Path.GetDirectoryName(drive.LocationPath), true));
                 Assert.Throws<AddDesktopLocationFolderIsSubFolderOfExistingException>(() => manager.AddCustomDesktopLocation(child, true));
 
+                var location = manager.StoredDesktopLocations.Single();
+                manager.RefreshLocations();
+                Assert.False(location.Disable);
+                Directory.Delete(drive.LocationPath, true);
+                manager.RefreshLocations();
+                Assert.True(location.Disable);
+
                 LocationChangedEventArgs change = null;
                 manager.LocationChanged += (s, e) => change = e;
                 manager.RemoveDesktopLocation(manager.StoredDesktopLocations.Single(), evenAsProvider: true);
@@ -90,9 +97,14 @@ namespace VelvoBex.Tests.Desktop
                 var content = Enumerable.Range(0, 70000).Select(i => (byte)(i % 251)).ToArray();
                 File.WriteAllBytes(plainPath, content);
 
+                Assert.ThrowsAny<Exception>(() => new SecFile(plainPath, FileMode.CreateNew, FileSystemRights.Read, FileShare.Read, FileAttributes.Normal, drive.Core));
                 var file = new SecFile(plainPath, FileMode.Open, FileSystemRights.Read, FileShare.Read, FileAttributes.Normal, drive.Core);
                 file.Crypt(plainPath, true, false);
                 Assert.Equal(plainPath + ".ist", file.FullPath);
+                Assert.True(file.IsEncrypted);
+                var read = new byte[100];
+                Assert.Equal(100, file.ReadFile(read, 0, 100));
+                Assert.Equal(content.Take(100), read);
                 Assert.False(File.Exists(plainPath));
                 Assert.NotEqual(content, File.ReadAllBytes(file.FullPath).Skip(4096).Take(content.Length).ToArray());
                 file.CloseFile();

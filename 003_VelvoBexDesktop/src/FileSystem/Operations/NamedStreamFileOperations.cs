@@ -122,10 +122,10 @@ namespace VelvoBex.Desktop.FileSystem.Operations
                     if (context.Stream != null)
                     {
                         context.Stream.Close();
-                        // Unpins the context only after its stream is closed, so later calls
-                        // cannot resolve a freed handle.
-                        GCHandle.FromIntPtr(args.FileContext).Free();
                     }
+                    // Unpins the context only after its stream is closed, so later calls
+                    // cannot resolve a freed handle.
+                    GCHandle.FromIntPtr(args.FileContext).Free();
                 }
             }
             catch (Exception)
@@ -152,7 +152,9 @@ namespace VelvoBex.Desktop.FileSystem.Operations
 
             var streams = File.EnumerateAlternateDataStreams(realFilePath).ToList();
 
-            var streamInfo = streams.FirstOrDefault();
+            var streamInfo = streams.FirstOrDefault(o => o.StreamName == streamName);
+            if (streamInfo == null)
+                return;
             args.FileExists = true;
             args.FileId = 0;
             args.HardLinkCount = 1;
@@ -413,6 +415,9 @@ namespace VelvoBex.Desktop.FileSystem.Operations
                     context = new AlternateDataStreamContext(fileHandle);
                     args.EnumerationContext = context.GetIntPtr();
                 }
+                // The backup state of the previous call is carried on, so each call reports the
+                // next stream.
+                ptrToContext = context.Context;
                 args.NamedStreamFound = false;
                 bool enumerationOccurred = false;
                 while (!args.NamedStreamFound)
@@ -448,10 +453,10 @@ namespace VelvoBex.Desktop.FileSystem.Operations
                         (uint)(winStreamId.Size >> 32), ref lowSeek, ref highSeek, ref ptrToContext))
                         break;
                 }
-                if (enumerationOccurred)
+                if (enumerationOccurred && !args.NamedStreamFound)
                 {
-                    // Calling BackupRead with abort set to true releases the state that BackupRead
-                    // kept between calls.
+                    // Once no stream is left, calling BackupRead with abort set to true releases
+                    // the state that BackupRead kept between calls.
                     NativeMethods.BackupRead(context.hFile, IntPtr.Zero, 0, ref discard, true, false, ref ptrToContext);
                 }
 

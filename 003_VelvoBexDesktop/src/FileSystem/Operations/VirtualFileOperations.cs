@@ -87,10 +87,10 @@ namespace VelvoBex.Desktop.FileSystem.Operations
             byte[] virtualContent = GetOneOrTwoLevelDesktopIniContent(args.FileName, false);
             if (virtualContent != null)
             {
-                // Serves bytes from the generated content starting at Position. BytesRead always
-                // reports the full requested count.
+                // Serves bytes from the generated content starting at Position. BytesRead reports
+                // what was copied, which is less than asked for, or 0, at the end of the content.
                 FileSystemUtils.CopyByteArrayTo(virtualContent, (int)args.Position, args.BytesToRead, args.Buffer, 0);
-                args.BytesRead = args.BytesToRead;
+                args.BytesRead = Math.Min(args.BytesToRead, Math.Max(0, virtualContent.Length - args.Position));
                 return;
             }
             base.DoReadFile(sender, args);
