@@ -40,7 +40,9 @@ namespace VelvoBex.ShellExt
             locker = new ReaderWriterLock();
 
             // Only writes and size changes to the settings file trigger a reload; a rename or
-            // delete of the file is not watched.
+            // delete of the file is not watched. The folder is created when the program has not
+            // made it yet, since a watcher needs an existing folder.
+            Directory.CreateDirectory(path);
             this.watcher = new FileSystemWatcher(path, FILE_DB_NAME);
             this.watcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.Size;
             this.watcher.Changed += new FileSystemEventHandler(Watcher_Changed);

@@ -12,17 +12,7 @@ namespace ExplorerHost
     {
         public static int Main(string[] args)
         {
-            EncryptedFileStateOverlayHandler handler;
-            try
-            {
-                handler = new EncryptedFileStateOverlayHandler();
-            }
-            catch (Exception e)
-            {
-                // The handler watches the program's setting folder, which the program creates.
-                Console.Error.WriteLine("The overlay handler could not start: " + e.Message);
-                return 1;
-            }
+            var handler = new EncryptedFileStateOverlayHandler();
             handler.GetPriority(out var priority);
             Console.WriteLine("priority " + priority);
             foreach (var path in args)
