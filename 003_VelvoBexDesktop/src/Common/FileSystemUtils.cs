@@ -35,13 +35,15 @@ namespace VelvoBex.Desktop.Common
         }
 
         /// <summary>
-        /// Copies at most what the source holds after srcOffset, nothing from past its end.
+        /// Copies at most what the source holds after srcOffset, nothing from past its end, and
+        /// returns the count copied.
         /// </summary>
-        public static void CopyByteArrayTo(byte[] src, int srcOffset, long count, IntPtr dest, int destOffset)
+        public static int CopyByteArrayTo(byte[] src, int srcOffset, long count, IntPtr dest, int destOffset)
         {
             var length = (int)Math.Min(count, Math.Max(0, src.Length - srcOffset));
             if (length > 0)
                 Marshal.Copy(src, srcOffset, dest + destOffset, length);
+            return length;
         }
 
         public static bool IsReparsePoint(FileAttributes attributes)

@@ -89,8 +89,7 @@ namespace VelvoBex.Desktop.FileSystem.Operations
             {
                 // Serves bytes from the generated content starting at Position. BytesRead reports
                 // what was copied, which is less than asked for, or 0, at the end of the content.
-                FileSystemUtils.CopyByteArrayTo(virtualContent, (int)args.Position, args.BytesToRead, args.Buffer, 0);
-                args.BytesRead = Math.Min(args.BytesToRead, Math.Max(0, virtualContent.Length - args.Position));
+                args.BytesRead = FileSystemUtils.CopyByteArrayTo(virtualContent, (int)args.Position, args.BytesToRead, args.Buffer, 0);
                 return;
             }
             base.DoReadFile(sender, args);
