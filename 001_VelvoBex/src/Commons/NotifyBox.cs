@@ -39,7 +39,7 @@ namespace VelvoBex.Commons
         /// <summary>
         /// Shows the text as it is.
         /// </summary>
-        public static void ShowErrors2(string text)
+        public static void ShowErrorText(string text)
         {
             Show(IstMessageType.Error, text, false);
         }

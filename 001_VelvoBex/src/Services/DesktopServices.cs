@@ -20,7 +20,7 @@ namespace VelvoBex.Services
     public class DesktopServices
     {
         /// <summary>
-        /// The list order is the search order used by FindDriverLetter.
+        /// The list order is the search order used by FindDriveLetter.
         /// </summary>
         private static readonly List<string> ALL_DRIVE_LETTER =
             new List<string>() {
@@ -31,14 +31,14 @@ namespace VelvoBex.Services
 
         public bool Init(UserSetting userSetting)
         {
-            string AppDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvvoLin\\IstCrypto");
-            string tsDir = Path.Combine(AppDataDir, "setting");
-            if (!Directory.Exists(tsDir))
+            string appDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvvoLin\\IstCrypto");
+            string settingDir = Path.Combine(appDataDir, "setting");
+            if (!Directory.Exists(settingDir))
             {
-                Directory.CreateDirectory(tsDir);
+                Directory.CreateDirectory(settingDir);
             }
             // Settings are cached per username, and IsFirstUse reflects that user's cache.
-            SettingsStorage.Init(Path.Combine(AppDataDir, "cache"), userSetting.Username);
+            SettingsStorage.Init(Path.Combine(appDataDir, "cache"), userSetting.Username);
             var coreSetting = new CoreSetting();
             if (SettingsStorage.IsFirstUse)
             {
@@ -49,7 +49,7 @@ namespace VelvoBex.Services
                     DriveLetter = "M:",
                     Label = "cloudAshur",
                     DriverIconPath = Path.Combine(RegistryUtils.GetAssemblyFolder(), "driveIcon.ico"),
-                    SpecailFolderPath = tsDir,
+                    SpecailFolderPath = settingDir,
                     MountAsFixedEnabled = true,
                     MountInMountManagerEnabled = true,
                     MountForAllUsersEnabled = true
@@ -66,7 +66,7 @@ namespace VelvoBex.Services
                         DriveLetter = "M:",
                         Label = "cloudAshur",
                         DriverIconPath = Path.Combine(RegistryUtils.GetAssemblyFolder(), "driveIcon.ico"),
-                        SpecailFolderPath = tsDir,
+                        SpecailFolderPath = settingDir,
                         MountAsFixedEnabled = true,
                         MountInMountManagerEnabled = true,
                         MountForAllUsersEnabled = true
@@ -75,7 +75,7 @@ namespace VelvoBex.Services
             }
             // The preferred letter may be taken, so the next free one is used. Null means all 26
             // letters are in use, and Init fails.
-            coreSetting.VolumeSettings.DriveLetter = FindDriverLetter(coreSetting.VolumeSettings.DriveLetter);
+            coreSetting.VolumeSettings.DriveLetter = FindDriveLetter(coreSetting.VolumeSettings.DriveLetter);
             if (coreSetting.VolumeSettings.DriveLetter == null)
             {
                 return false;
@@ -111,7 +111,7 @@ namespace VelvoBex.Services
                 Core.CoreSetting.Reset();
             }
         }
-        public void OpenVirtualDisk(string ppath = null)
+        public void OpenVirtualDisk(string physicalPath = null)
         {
             if (Core == null)
             {
@@ -120,7 +120,7 @@ namespace VelvoBex.Services
             if (LocationService != null)
             {
                 string path = null;
-                if (string.IsNullOrWhiteSpace(ppath))
+                if (string.IsNullOrWhiteSpace(physicalPath))
                 {
                     // With no path given, Explorer opens the drive root, e.g. "M:\".
                     path = Core.CoreSetting.VolumeSettings.DriveLetter + "\\";
@@ -129,7 +129,7 @@ namespace VelvoBex.Services
                 {
                     try
                     {
-                        path = LocationService.FileSystemService.GetVirtualPath(ppath);
+                        path = LocationService.FileSystemService.GetVirtualPath(physicalPath);
                         // The "/select," argument opens the folder with the item highlighted. The
                         // virtual path is appended straight after the drive letter.
                         path = "/select, " + Core.CoreSetting.VolumeSettings.DriveLetter + path;
@@ -140,7 +140,7 @@ namespace VelvoBex.Services
                         path = Core.CoreSetting.VolumeSettings.DriveLetter + "\\";
                     }
                 }
-                Process.Start("ExpLorer", path);
+                Process.Start("explorer", path);
             }
         }
 
@@ -189,7 +189,7 @@ namespace VelvoBex.Services
         /// Searches from firstChoice to Z:, then wraps to A:. For example, "M:" with M and N in use
         /// gives "O:". An unknown firstChoice starts at A:. Returns null if no letter is free.
         /// </summary>
-        private string FindDriverLetter(string firstChoice)
+        private string FindDriveLetter(string firstChoice)
         {
             int start = ALL_DRIVE_LETTER.IndexOf(firstChoice);
             if (start < 0)

@@ -83,9 +83,9 @@ namespace VelvoBex.Services
                             // first file cannot be read.
                             File.WriteAllText(CODE_LANG_FILE_PATH + 1, json);
                         }
-                        catch (Exception as2)
+                        catch (Exception fallbackError)
                         {
-                            LogOutHelper.ClientLog.Error("写code lang json 备用文件失败", as2);
+                            LogOutHelper.ClientLog.Error("写code lang json 备用文件失败", fallbackError);
                         }
                     }
                 }
@@ -127,8 +127,7 @@ namespace VelvoBex.Services
                         // The file maps code to language to text. For example, code 404 in Chinese
                         // reads json["404"]["zh"]. A missing code or language throws, is logged,
                         // and gives null.
-                        var msg = JToken.Parse(json)[code.ToString()][codeLang].ToString();
-                        return msg;
+                        return JToken.Parse(json)[code.ToString()][codeLang].ToString();
                     }
                     catch (Exception e)
                     {
@@ -136,9 +135,9 @@ namespace VelvoBex.Services
                     }
                 }
             }
-            catch (Exception as2)
+            catch (Exception e)
             {
-                LogOutHelper.ClientLog.Error("获取code lang 对应值错误", as2);
+                LogOutHelper.ClientLog.Error("获取code lang 对应值错误", e);
             }
             return null;
         }

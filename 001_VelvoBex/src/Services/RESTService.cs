@@ -46,7 +46,7 @@ namespace VelvoBex.Services
             LogOutHelper.ClientLog.Info(string.Format("ServerHttpsPrefix= {0}", https));
             LogOutHelper.ClientLog.Info(string.Format("ServerHttpsVersion= {0}", version));
             // HandleRESTError is the error callback for every request; it only logs.
-            this.Request = new ServerRequest(https, version, new Action<JObject>(this.HandleRESTError));
+            this.Request = new ServerRequest(https, version, HandleRESTError);
         }
 
         private void HandleRESTError(JObject obj)
@@ -74,10 +74,9 @@ namespace VelvoBex.Services
                 // first, TryDequeue fails and the loop checks again.
                 while (ServerLogQueue.Count > 0)
                 {
-                    Parameters temp;
-                    if (ServerLogQueue.TryDequeue(out temp))
+                    if (ServerLogQueue.TryDequeue(out Parameters entry))
                     {
-                        infoLogList.Add(temp);
+                        infoLogList.Add(entry);
                         // The check comes after Add, so with "> 30" a batch stops at 31 entries.
                         if (infoLogList.Count > 30)
                         {
@@ -140,7 +139,7 @@ namespace VelvoBex.Services
         /// <param name="list"></param>
         public async void UploadLog(List<Parameters> list)
         {
-            var res = await UploadLogAsync(list);
+            await UploadLogAsync(list);
         }
 
         /// <summary>

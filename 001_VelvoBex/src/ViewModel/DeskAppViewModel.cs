@@ -160,11 +160,11 @@ namespace VelvoBex.ViewModel
         /// Returns true when the user declines (logged to the server) or after the progress dialog
         /// closes.
         /// </summary>
-        public bool OnPlainTextFileCreating(string ppath, string virtualPathFolder)
+        public bool OnPlainTextFileCreating(string physicalPath, string virtualPathFolder)
         {
             try
             {
-                if (ServicesHolder.DesktopServices.IsDeniedFileExtension(Path.GetExtension(ppath)))
+                if (ServicesHolder.DesktopServices.IsDeniedFileExtension(Path.GetExtension(physicalPath)))
                 {
                     if (!Directory.Exists(trashFolderPath))
                     {
@@ -172,35 +172,35 @@ namespace VelvoBex.ViewModel
                     }
                     // Name clashes get a numbered suffix starting at 2: if "a.exe" exists the move
                     // goes to "a_backup2.exe", then "a_backup3.exe", and so on.
-                    string destFile = trashFolderPath + "\\" + Path.GetFileName(ppath);
+                    string destFile = trashFolderPath + "\\" + Path.GetFileName(physicalPath);
                     int i = 2;
                     while (File.Exists(destFile))
                     {
-                        destFile = trashFolderPath + "\\" + Path.GetFileNameWithoutExtension(ppath) + "_backup" + i + Path.GetExtension(ppath);
+                        destFile = trashFolderPath + "\\" + Path.GetFileNameWithoutExtension(physicalPath) + "_backup" + i + Path.GetExtension(physicalPath);
                         i++;
                     }
                     // The move happens before the notice, so the denied file is already out of the
                     // protected folder when the message shows.
-                    File.Move(ppath, destFile);
+                    File.Move(physicalPath, destFile);
 
                     OpenTrashFolder();
-                    OnDeniedFileExtension(ppath);
+                    OnDeniedFileExtension(physicalPath);
                     return false;
                 }
 
-                var fileName = Path.GetFileName(ppath);
+                var fileName = Path.GetFileName(physicalPath);
                 var result = NotifyBox.ShowYesOrNo("OnPlainTextFileCreating", new string[] { "{FILENAME}", "{FOLDER}" }, new string[] { fileName, virtualPathFolder });
 
                 // Checked after the dialog, because the file can be removed while the user is
                 // answering.
-                if (!File.Exists(ppath))
+                if (!File.Exists(physicalPath))
                 {
                     NotifyBox.ShowWarning("FileNotFound", new string[] { "{FILENAME}" }, new string[] { fileName }, false);
                     return false;
                 }
                 if (!result)
                 {
-                    RecordLogToServer(new Parameters("SPT", ppath));
+                    RecordLogToServer(new Parameters("SPT", physicalPath));
                     return true;
                 }
                 // Invoke blocks the calling thread until the modal progress window closes. The
@@ -215,22 +215,21 @@ namespace VelvoBex.ViewModel
                         SecFile f = null;
                         try
                         {
-                            // This counts attempts, not milliseconds. Each failed open waits one
-                            // second, so there are at most 60000 tries.
-                            int limitTime = 60000;
-                            while (limitTime > 0)
+                            // Each failed open waits one second, so there are at most 60000 tries.
+                            int triesLeft = 60000;
+                            while (triesLeft > 0)
                             {
                                 FileStream fIn = null;
                                 try
                                 {
                                     // This open is only a probe and is closed right away in finally.
                                     // It repeats until opening no longer raises IOException.
-                                    fIn = SecFile.GenerateFileSteam(ppath, FileMode.Open, FileSystemRights.Read, FileShare.ReadWrite, FileAttributes.Normal);
+                                    fIn = SecFile.GenerateFileSteam(physicalPath, FileMode.Open, FileSystemRights.Read, FileShare.ReadWrite, FileAttributes.Normal);
                                     break;
                                 }
                                 catch (IOException)
                                 {
-                                    limitTime--;
+                                    triesLeft--;
                                     Thread.Sleep(1000);
                                 }
                                 finally
@@ -240,8 +239,8 @@ namespace VelvoBex.ViewModel
                             }
                             // Sharing allows other handles to read, write or delete the file while it
                             // is being encrypted.
-                            f = new SecFile(ppath, FileMode.Open, FileSystemRights.Read, FileShare.Read | FileShare.Write | FileShare.Delete, FileAttributes.Normal, ServicesHolder.DesktopServices.Core);
-                            f.Crypt(ppath, true, false, null, progress, default(CancellationToken));
+                            f = new SecFile(physicalPath, FileMode.Open, FileSystemRights.Read, FileShare.Read | FileShare.Write | FileShare.Delete, FileAttributes.Normal, ServicesHolder.DesktopServices.Core);
+                            f.Crypt(physicalPath, true, false, null, progress, default(CancellationToken));
                         }
                         catch (Exception e)
                         {
@@ -316,14 +315,14 @@ namespace VelvoBex.ViewModel
             }
             // An Explorer window titled with the folder name is brought forward and focused,
             // instead of opening a second one.
-            IntPtr i = NativeMethods.FindWindowWindowLocal(null, trashFolderName);
-            if (i != IntPtr.Zero)
+            IntPtr window = NativeMethods.FindWindow(null, trashFolderName);
+            if (window != IntPtr.Zero)
             {
                 // 4 is SW_SHOWNOACTIVATE, so the window is shown without activation; activation
                 // comes from the next two calls.
-                NativeMethods.ShowWindow(i, 4);
-                NativeMethods.SetFocus(i);
-                NativeMethods.SetForegroundWindowLocal(i);
+                NativeMethods.ShowWindow(window, 4);
+                NativeMethods.SetFocus(window);
+                NativeMethods.SetForegroundWindow(window);
             }
             else
             {

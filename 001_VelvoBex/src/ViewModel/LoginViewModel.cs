@@ -143,14 +143,14 @@ namespace VelvoBex.ViewModel
                         LogOutHelper.ClientLog.Info("返回登录值" + serverCode);
                         if (serverCode == (int)HttpStatusCode.OK)
                         {
-                            UserSetting ust = UserSetting.ToUserSetting(result.Value<JObject>("data"));
-                            if (ust == null)
+                            UserSetting userSetting = UserSetting.ToUserSetting(result.Value<JObject>("data"));
+                            if (userSetting == null)
                             {
                                 serverCode = (int)ServerProgressErrorCode.PARSE_USER_EXCEPTION;
                             }
                             else if (!await Task.Factory.StartNew(() =>
                             {
-                                return ServicesHolder.DesktopServices.Init(ust);
+                                return ServicesHolder.DesktopServices.Init(userSetting);
                             }))
                             {
                                 serverCode = (int)ServerProgressErrorCode.INIT_SERVICE_EXCEPTION;
@@ -167,9 +167,9 @@ namespace VelvoBex.ViewModel
                                 // Stored before the message is sent, so receivers that read
                                 // ConfigManager see the new user, and before the sync starts
                                 // from it.
-                                ConfigManager.Current.CurrentUserSetting = ust;
+                                ConfigManager.Current.CurrentUserSetting = userSetting;
                                 ServicesHolder.SocketService.Open();
-                                MessengerInstance.Send(ust, Message.Update.UserSetting_Update);
+                                MessengerInstance.Send(userSetting, Message.Update.UserSetting_Update);
                             }
                         }
                     }
@@ -196,10 +196,10 @@ namespace VelvoBex.ViewModel
             {
                 IsLoginBtnEable = true;
             }
-            JObject result1 = new JObject();
-            result1.Add("serverCode", serverCode);
-            result1.Add("message", msg);
-            return result1;
+            JObject reply = new JObject();
+            reply.Add("serverCode", serverCode);
+            reply.Add("message", msg);
+            return reply;
         }
 
         private void HandleOnDongleOuted(object sender, DateTime e)

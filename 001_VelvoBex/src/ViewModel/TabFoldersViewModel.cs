@@ -102,9 +102,9 @@ namespace VelvoBex.ViewModel
         /// Does not touch Locations; the list changes only through Instance_LocationChanged or
         /// Update.
         /// </summary>
-        public void AddLocation(string driPath)
+        public void AddLocation(string folderPath)
         {
-            DesktopLocationManager.Instance.AddCustomDesktopLocation(driPath, enableDesktopLocation: true);
+            DesktopLocationManager.Instance.AddCustomDesktopLocation(folderPath, enableDesktopLocation: true);
         }
 
         public void RemoveLocation(DesktopLocation removeItem)

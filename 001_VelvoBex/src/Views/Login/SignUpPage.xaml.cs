@@ -230,15 +230,15 @@ namespace VelvoBex.Views.Login
                 }
 
                 this.panelLoading.Visibility = Visibility.Visible;
-                JObject ResJO = await RESTService.RegisterUserAsync(userName, CEmail, CPassword, firstName, lastName, pin, device, license, phone, type);
+                JObject reply = await RESTService.RegisterUserAsync(userName, CEmail, CPassword, firstName, lastName, pin, device, license, phone, type);
                 // serverCode is the transport status. When it is 200 the body's "code" chooses the
                 // message text; otherwise serverCode itself does. Either way a box is shown and
                 // the form is left filled.
-                int code = ResJO.Value<int>("serverCode");
-                string message = ResJO.Value<string>("message");
+                int code = reply.Value<int>("serverCode");
+                string message = reply.Value<string>("message");
                 if (code == 200)
                 {
-                    code = ResJO.Value<int>("code");
+                    code = reply.Value<int>("code");
                     NotifyBox.ShowBox(ErrorConstants.GetServerErrorText(code, message), false);
                 }
                 else
@@ -296,12 +296,12 @@ namespace VelvoBex.Views.Login
                 this.panelLoading.Visibility = Visibility.Visible;
                 // This overload sends only e-mail, PIN, device, licence and type. The e-mail was
                 // trimmed above.
-                JObject ResJO = await RESTService.RegisterUserAsync(Email, pin, device, license, type);
-                int code = ResJO.Value<int>("serverCode");
-                string message = ResJO.Value<string>("message");
+                JObject reply = await RESTService.RegisterUserAsync(Email, pin, device, license, type);
+                int code = reply.Value<int>("serverCode");
+                string message = reply.Value<string>("message");
                 if (code == 200)
                 {
-                    code = ResJO.Value<int>("code");
+                    code = reply.Value<int>("code");
                     NotifyBox.ShowBox(ErrorConstants.GetServerErrorText(code, message), false);
                 }
                 else
@@ -498,9 +498,9 @@ namespace VelvoBex.Views.Login
         /// </summary>
         private void txtConfirmEmail_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
-            var pwb1Content = txtEmail.Text;
-            var pwb2Content = txtConfirmEmail.Text;
-            if (string.IsNullOrEmpty(pwb1Content) || string.IsNullOrEmpty(pwb2Content) || pwb1Content != pwb2Content)
+            var email = txtEmail.Text;
+            var confirmEmail = txtConfirmEmail.Text;
+            if (string.IsNullOrEmpty(email) || string.IsNullOrEmpty(confirmEmail) || email != confirmEmail)
                 this.iconConfirmEmail.Visibility = Visibility.Collapsed;
             else
                 this.iconConfirmEmail.Visibility = Visibility.Visible;

@@ -119,9 +119,9 @@ namespace VelvoBex.Views.Login
                     return;
                 }
                 //异步登录
-                Newtonsoft.Json.Linq.JObject ResJO = await vm.Login();
-                int code = ResJO.Value<int>("serverCode");
-                string message = ResJO.Value<string>("message");
+                Newtonsoft.Json.Linq.JObject reply = await vm.Login();
+                int code = reply.Value<int>("serverCode");
+                string message = reply.Value<string>("message");
                 // On success the login info is saved before the window hides. IsLogin is set
                 // before the tray starts, and the virtual disk opens last.
                 if (code == 200)
@@ -145,7 +145,7 @@ namespace VelvoBex.Views.Login
                     {
                         DongleService.Reset();
                     }
-                    NotifyBox.ShowErrors2(ErrorConstants.GetServerErrorText(code, message));
+                    NotifyBox.ShowErrorText(ErrorConstants.GetServerErrorText(code, message));
                 }
             }
         }

@@ -33,7 +33,7 @@ namespace VelvoBex.Views.Preferences
                 }
                 catch (Exception ex)
                 {
-                    NotifyBox.ShowErrors2(ex.Message);
+                    NotifyBox.ShowErrorText(ex.Message);
                 }
             }
         }
