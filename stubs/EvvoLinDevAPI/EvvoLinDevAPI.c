@@ -141,12 +141,12 @@ int CloseDev_MyAPI(void **aFd)
 }
 
 int EncryptData_MyAPI(void *aFd, uint8_t aType, uint32_t aInputDataLen, const uint8_t *inputData,
-                      uint32_t aOutputDataLen, uint32_t *aOutputVaildLen, uint8_t *outputData, uint64_t aLba)
+                      uint32_t aOutputDataLen, uint32_t *aOutputValidLen, uint8_t *outputData, uint64_t aLba)
 {
     int ret = transform(aFd, aType, aInputDataLen, inputData, aOutputDataLen, outputData);
     (void)aLba;
     if (ret == 0)
-        *aOutputVaildLen = aInputDataLen;
+        *aOutputValidLen = aInputDataLen;
     return ret;
 }
 

@@ -20,7 +20,7 @@ namespace VelvoBex.Core.Connection
         private readonly string serverHttpsPrefix;
         private readonly string version;
 
-        public string RoutePath_SingIn
+        public string RoutePath_SignIn
         {
             get
             {
@@ -133,7 +133,7 @@ namespace VelvoBex.Core.Connection
 
             // The final false is passed here and to the register and language routes, which run
             // before any token exists; calls made after sign-in pass true.
-            var jo = await ServerConnect.RequestPostData(RoutePath_SingIn, o.ToString(), false);
+            var jo = await ServerConnect.RequestPostData(RoutePath_SignIn, o.ToString(), false);
 
             // A "data" without "status" is not a success, so it takes the error branch.
             if (jo != null
@@ -182,7 +182,7 @@ namespace VelvoBex.Core.Connection
         public async Task<JObject> DownloadSetting()
         {
             // 600 means no user has signed in yet.
-            if (UserName == null) return new JObject(new JObject { { "serverCode", 600 } });
+            if (UserName == null) return new JObject { { "serverCode", 600 } };
 
             var o = new JObject
             {
@@ -224,7 +224,7 @@ namespace VelvoBex.Core.Connection
         public async Task<JObject> UpLoadLog(List<Parameters> paramInfos)
         {
             // Also returns 600 for a null or empty log list, so nothing is sent.
-            if (UserName == null || paramInfos == null || paramInfos.Count <= 0) return new JObject(new JObject { { "serverCode", 600 } });
+            if (UserName == null || paramInfos == null || paramInfos.Count <= 0) return new JObject { { "serverCode", 600 } };
             
             // Mutates the caller's Parameters objects, stamping geo location and host name on each
             // one.
@@ -232,13 +232,13 @@ namespace VelvoBex.Core.Connection
                 return new LogMessage { ULN = this.UserName,DSN=this.DeviceSN, Parameters = o }; }
                 ).ToList();
 
-            var o1 = new JObject
+            var body = new JObject
             {
                 { "username", this.UserName },
                 { "message", JToken.Parse(JsonConvert.SerializeObject(msgs)) }
             };
 
-            var jo = await ServerConnect.RequestPostData(RoutePath_UpLoad, o1.ToString(), true);
+            var jo = await ServerConnect.RequestPostData(RoutePath_UpLoad, body.ToString(), true);
 
             // Upload returns the raw reply without "serverCode"; errors surface only through the
             // callback.
@@ -256,7 +256,7 @@ namespace VelvoBex.Core.Connection
         /// <returns></returns>
         public async Task<JObject> ChangePassword(string password, string newpassword)
         {
-            if (UserName == null) return new JObject(new JObject { { "serverCode", 600 } });
+            if (UserName == null) return new JObject { { "serverCode", 600 } };
 
             var o = new JObject
             {

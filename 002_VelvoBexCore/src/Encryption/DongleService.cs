@@ -43,7 +43,7 @@ namespace VelvoBex.Core.Encryption
         /// </summary>
         public string CurrentDev { get; set; }
 
-        private CancellationTokenSource checkClSource;
+        private CancellationTokenSource checkCancelSource;
         private volatile object devNameLock = new object();
 
 
@@ -100,35 +100,30 @@ namespace VelvoBex.Core.Encryption
         /// the serial number can no longer be read, and then stops polling.
         /// </summary>
         public bool OpenCurrentDev() {
-            var r = true;
+            // Each watcher keeps its own source, so a later Open cannot revive one that Close
+            // cancelled, and one cancelled while it waits raises nothing.
+            var source = checkCancelSource = new CancellationTokenSource();
 
-            if (r)
+            Task.Factory.StartNew(async () =>
             {
-                // Each watcher keeps its own source, so a later Open cannot revive one that Close
-                // cancelled, and one cancelled while it waits raises nothing.
-                var source = checkClSource = new CancellationTokenSource();
-
-                Task.Factory.StartNew(async () =>
-                {
-                    while (!source.IsCancellationRequested) {
-                        await Task.Delay(CheckStatusMilSec);
-                        lock (devNameLock)
+                while (!source.IsCancellationRequested) {
+                    await Task.Delay(CheckStatusMilSec);
+                    lock (devNameLock)
+                    {
+                        if (!source.IsCancellationRequested && !string.IsNullOrWhiteSpace(CurrentDev) && string.IsNullOrWhiteSpace(DongleSDKWrapper.GetSn(CurrentDev)))
                         {
-                            if (!source.IsCancellationRequested && !string.IsNullOrWhiteSpace(CurrentDev) && string.IsNullOrWhiteSpace(DongleSDKWrapper.GetSn(CurrentDev)))
-                            {
-                                var timekeep = OnDongleOuted;
-                                // With no subscriber the watcher stops silently, so handlers must
-                                // be attached before the call.
-                                if (timekeep == null) break;
+                            var handler = OnDongleOuted;
+                            // With no subscriber the watcher stops silently, so handlers must
+                            // be attached before the call.
+                            if (handler == null) break;
 
-                                timekeep(this, DateTime.Now);
-                                break;
-                            }
+                            handler(this, DateTime.Now);
+                            break;
                         }
                     }
-                }, source.Token);
-            }
-            return r;
+                }
+            }, source.Token);
+            return true;
         }
 
         /// <summary>
@@ -141,10 +136,10 @@ namespace VelvoBex.Core.Encryption
             {
                 CurrentDev = "";
             }
-            if (checkClSource != null)
+            if (checkCancelSource != null)
             {
-                 if (checkClSource.Token.CanBeCanceled)
-                    checkClSource.Cancel();
+                 if (checkCancelSource.Token.CanBeCanceled)
+                    checkCancelSource.Cancel();
             }
             return true;
         }
@@ -153,20 +148,20 @@ namespace VelvoBex.Core.Encryption
         /// 重新获取当前usb设备的总数，获取后，更新dev的状态，包括序列号，加密模式，加解密。
         /// </summary>
         /// <returns></returns>
-        public System.Threading.Tasks.Task<uint> GetDevNumAsync()
+        public Task<uint> GetDevNumAsync()
         {
-            return System.Threading.Tasks.Task.Run(() =>
+            return Task.Run(() =>
             {
                 // A result of 1 is the only case that keeps the reported device name; any other
                 // count clears CurrentDev.
-                string devcmd = null;
-                var r = DongleSDKWrapper.EnumBridgeDevList(ref devcmd);
+                string devName = null;
+                var r = DongleSDKWrapper.EnumBridgeDevList(ref devName);
                 if (r == 1u)
                 {
                     // 维护devname
                     lock (devNameLock)
                     {
-                        CurrentDev = devcmd ?? "";
+                        CurrentDev = devName ?? "";
                     }
 
                     return r;
@@ -184,7 +179,7 @@ namespace VelvoBex.Core.Encryption
         }
 
 
-        public bool EncryptData(int dataLenght, byte[] inputPlainData, byte[] outputCipherData)
+        public bool EncryptData(int dataLength, byte[] inputPlainData, byte[] outputCipherData)
         {
             if (string.IsNullOrWhiteSpace(CurrentDev))
             {
@@ -194,11 +189,11 @@ namespace VelvoBex.Core.Encryption
             {
                 // The SDK signals success with 0; the output buffer must be supplied by the
                 // caller.
-                return DongleSDKWrapper.EncryptData(CurrentDev, dataLenght, inputPlainData, outputCipherData) == 0;
+                return DongleSDKWrapper.EncryptData(CurrentDev, dataLength, inputPlainData, outputCipherData) == 0;
             }
         }
 
-        public bool DecryptData(int dataLenght, byte[] inputCipherData, byte[] outputPlainData)
+        public bool DecryptData(int dataLength, byte[] inputCipherData, byte[] outputPlainData)
         {
             if (string.IsNullOrWhiteSpace(CurrentDev))
             {
@@ -206,7 +201,7 @@ namespace VelvoBex.Core.Encryption
             }
             else
             {
-                return DongleSDKWrapper.DecryptData(CurrentDev, dataLenght, inputCipherData, outputPlainData) == 0;
+                return DongleSDKWrapper.DecryptData(CurrentDev, dataLength, inputCipherData, outputPlainData) == 0;
             }
         }
 
@@ -222,7 +217,7 @@ namespace VelvoBex.Core.Encryption
 
                 // Serials are accepted only with 13 characters and a "90" prefix; anything else is
                 // cached and returned as "".
-                if (result == null || result.Length != 13 || !result.StartsWith("90"))
+                if (result == null || result.Length != SDKType.PRODUCT_DESC_LEN || !result.StartsWith("90"))
                 {
                     result = "";
                 }
@@ -301,11 +296,11 @@ namespace VelvoBex.Core.Encryption
         /// <summary>
         /// enc扩展函数
         /// </summary>
-        /// <param name="dataLenght"></param>
+        /// <param name="dataLength"></param>
         /// <param name="inputPlainData"></param>
         /// <param name="outputCipherData"></param>
         /// <returns></returns>
-        public bool Encrypt32Bytes(int dataLenght, byte[] inputPlainData, byte[] outputCipherData)
+        public bool Encrypt32Bytes(int dataLength, byte[] inputPlainData, byte[] outputCipherData)
         {
             if (string.IsNullOrWhiteSpace(CurrentDev))
             {
@@ -313,10 +308,10 @@ namespace VelvoBex.Core.Encryption
             }
             else
             {
-                return DongleSDKWrapper.Encrypt32Bytes(CurrentDev, dataLenght, inputPlainData, outputCipherData) == 0;
+                return DongleSDKWrapper.Encrypt32Bytes(CurrentDev, dataLength, inputPlainData, outputCipherData) == 0;
             }
         }
-        public bool Decrypt32Bytes(int dataLenght, byte[] inputCipherData, byte[] outputPlainData)
+        public bool Decrypt32Bytes(int dataLength, byte[] inputCipherData, byte[] outputPlainData)
         {
             if (string.IsNullOrWhiteSpace(CurrentDev))
             {
@@ -324,7 +319,7 @@ namespace VelvoBex.Core.Encryption
             }
             else
             {
-                return DongleSDKWrapper.Decrypt32Bytes(CurrentDev, dataLenght, inputCipherData, outputPlainData) == 0;
+                return DongleSDKWrapper.Decrypt32Bytes(CurrentDev, dataLength, inputCipherData, outputPlainData) == 0;
             }
         }
         #endregion

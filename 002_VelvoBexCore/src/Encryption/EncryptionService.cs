@@ -32,11 +32,11 @@ namespace VelvoBex.Core.Encryption
         /// </summary>
         public const int ONE_TIME_ENCBYTE_LENGTH = 32;
 
-        public const int XTS_SECTO1R_SIZE = 4096;
+        public const int XTS_SECTOR_SIZE = 4096;
         public const int ECB_SECTOR_SIZE = 53248;
         public const int AES_BLOCK_SIZE = 512;
         
-        public static int SECTOR_SIZE = XTS_SECTO1R_SIZE;
+        public static int SECTOR_SIZE = XTS_SECTOR_SIZE;
 
         private const string FILE_ENC_END_NAME = ".nc";
         #endregion constants
@@ -55,7 +55,7 @@ namespace VelvoBex.Core.Encryption
             }
             else if (encMode == "xts")
             {
-                SECTOR_SIZE = XTS_SECTO1R_SIZE;
+                SECTOR_SIZE = XTS_SECTOR_SIZE;
             }
         }
 
@@ -71,9 +71,9 @@ namespace VelvoBex.Core.Encryption
         /// <returns></returns>
         public static bool EncryptAndWrite(long Position, int Length, byte[] Buffer, FileStream Stream, IProgress<ByteProgress> progress = null, ByteProgress byteProgress = null)
         {
-            // The first XTS_SECTO1R_SIZE bytes of the file are a header, so data offsets are
+            // The first XTS_SECTOR_SIZE bytes of the file are a header, so data offsets are
             // shifted past it. This is always 4096, even when SECTOR_SIZE is the ECB size.
-            Position += XTS_SECTO1R_SIZE;
+            Position += XTS_SECTOR_SIZE;
 
             bool result = true;
             int movedLeft;
@@ -125,9 +125,9 @@ namespace VelvoBex.Core.Encryption
                         // When a single sector is used, the whole Length goes in at offset
                         // movedLeft. Otherwise the first sector takes whatever fits after
                         // movedLeft.
-                        int _input_count = sectors == 1 ? Length : (SECTOR_SIZE - movedLeft);
-                        Array.Copy(Buffer, 0, InputBuffer, movedLeft, _input_count);
-                        buffers_count = _input_count;
+                        int firstCount = sectors == 1 ? Length : (SECTOR_SIZE - movedLeft);
+                        Array.Copy(Buffer, 0, InputBuffer, movedLeft, firstCount);
+                        buffers_count = firstCount;
                     }
                     else if (i == (sectors - 1))
                     {
@@ -234,7 +234,7 @@ namespace VelvoBex.Core.Encryption
         {
             // This applies the same header offset and alignment as EncryptAndWrite, so both
             // methods use the same sector boundaries.
-            Position += XTS_SECTO1R_SIZE;
+            Position += XTS_SECTOR_SIZE;
 
             //here reading file positions
             bool result = true;
@@ -290,14 +290,14 @@ namespace VelvoBex.Core.Encryption
 
                 if (i == 0)
                 {
-                    int _local_count = (sectors == 1) ? Length : (SECTOR_SIZE - movedLeft);
-                    Array.Copy(InputBuffer, movedLeft, Buffer, buffers_count, _local_count);
-                    buffers_count += _local_count;
+                    int firstCount = (sectors == 1) ? Length : (SECTOR_SIZE - movedLeft);
+                    Array.Copy(InputBuffer, movedLeft, Buffer, buffers_count, firstCount);
+                    buffers_count += firstCount;
                 }
                 else if (i == (sectors - 1))
                 {
-                    int _local_Count = Length - buffers_count;
-                    Array.Copy(InputBuffer, 0, Buffer, buffers_count, _local_Count);
+                    int lastCount = Length - buffers_count;
+                    Array.Copy(InputBuffer, 0, Buffer, buffers_count, lastCount);
                     // After the last sector the count is set to the end of Buffer.
                     buffers_count = Buffer.Length;
                 }
@@ -319,19 +319,19 @@ namespace VelvoBex.Core.Encryption
         // Returns true if the range had to be moved.
         private static bool AlignByteRange(long Position, int Length, out int _movedLeft, out int _movedRight, out long _newPos, out int _newLength)
         {
-            int base_pow = 0;
+            int remainder = 0;
 
             // The header size is removed again so sectors are counted from the start of the data,
             // not the file. Example with SECTOR_SIZE 4096: caller position 1000 and length 100
             // become Position 5096, movedLeft 1000, newPos 4096 and length 1100. 1100 % 512 = 76,
             // so movedRight is 436 and newLength is 1536.
-            _movedLeft = (int)((Position - XTS_SECTO1R_SIZE) % SECTOR_SIZE);
+            _movedLeft = (int)((Position - XTS_SECTOR_SIZE) % SECTOR_SIZE);
             _newPos = Position - _movedLeft;
             _newLength = Length + _movedLeft;
 
-            base_pow = _newLength % AES_BLOCK_SIZE;
+            remainder = _newLength % AES_BLOCK_SIZE;
 
-            if (base_pow == 0)
+            if (remainder == 0)
             {
                 _movedRight = 0;
             }
@@ -339,7 +339,7 @@ namespace VelvoBex.Core.Encryption
             {
                 // The right end is padded only to the next AES_BLOCK_SIZE multiple, not to a full
                 // sector, so the last sector may be shorter than SECTOR_SIZE.
-                _movedRight = AES_BLOCK_SIZE - base_pow;
+                _movedRight = AES_BLOCK_SIZE - remainder;
             }
 
             _newLength = _newLength + _movedRight;
@@ -365,8 +365,8 @@ namespace VelvoBex.Core.Encryption
 
             if (mod != 0)
             {
-                long pow = (long)(AES_BLOCK_SIZE - mod);
-                length = length + pow;
+                long padding = AES_BLOCK_SIZE - mod;
+                length = length + padding;
             }
 
             return length;
@@ -396,10 +396,10 @@ namespace VelvoBex.Core.Encryption
                 // DecodeName returns "" for a name without the suffix or one that fails to
                 // decrypt. An empty or blank result means "not encrypted", and the input is passed
                 // back unchanged.
-                string ns = DecodeName(s);
-                if(!string.IsNullOrWhiteSpace(ns))
+                string decoded = DecodeName(s);
+                if(!string.IsNullOrWhiteSpace(decoded))
                 {
-                    deStr = ns;
+                    deStr = decoded;
                     return true;
                 }
             }
@@ -430,7 +430,7 @@ namespace VelvoBex.Core.Encryption
                 }
 
                 // This removes the three characters of FILE_ENC_END_NAME.
-                name = name.Substring(0, name.Length - 3);
+                name = name.Substring(0, name.Length - FILE_ENC_END_NAME.Length);
 
                 return DataEncryption.AESDecryptString(WebUtility.UrlDecode(name));
             }

@@ -41,7 +41,7 @@ namespace VelvoBex.Core.Service
                 if (timer == null)
                 {
                     // Fires every second, so a task's period is counted in ticks of one second.
-                    timer = new Timer(HanldeTimerExecute, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+                    timer = new Timer(HandleTimerExecute, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
                 }
 
                 // 如果插入的项目存在相同名称，就会取消这个插入操作
@@ -81,8 +81,7 @@ namespace VelvoBex.Core.Service
 
                 if (sameKey != null)
                 {
-                    Func<bool> removeFunction;
-                    funcsDic.TryRemove(sameKey, out removeFunction);
+                    funcsDic.TryRemove(sameKey, out _);
                 }
             }
         }
@@ -100,7 +99,7 @@ namespace VelvoBex.Core.Service
         }
 
         // 执行一次，秒数+1
-        private static void HanldeTimerExecute(object para)
+        private static void HandleTimerExecute(object para)
         {
             lock (lockTimer)
             {
@@ -120,8 +119,7 @@ namespace VelvoBex.Core.Service
                         {
                             if (!func())
                             {
-                                Func<bool> removeFunction;
-                                funcsDic.TryRemove(key, out removeFunction);
+                                funcsDic.TryRemove(key, out _);
                             }
                         }
                         catch (Exception e)

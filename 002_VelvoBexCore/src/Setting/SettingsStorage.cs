@@ -79,17 +79,17 @@ namespace VelvoBex.Core.Setting
 		public static bool TryLoad<T>(out T settings)
             where T : ISettings, new()
 		{
-			string _Id = null;
+			string id = null;
 
 			try
-			{ _Id = new T().Id; }
+			{ id = new T().Id; }
 			catch (Exception)
 			{
 				settings = default(T);
 				return false;
 			}
 
-			if (!Stored(_Id))
+			if (!Stored(id))
 			{
 				settings = default(T);
 				return false;
@@ -97,7 +97,7 @@ namespace VelvoBex.Core.Setting
 
 			try
 			{
-                var content = Load(_Id);
+                var content = Load(id);
                 // Files are written with type names but read with TypeNameHandling.None, so the
                 // embedded type metadata is ignored and T alone decides the shape.
                 T t = JsonConvert.DeserializeObject<T>(content, new JsonSerializerSettings
@@ -124,12 +124,12 @@ namespace VelvoBex.Core.Setting
 
 		public static void Save<T>(string id, T content)
 		{
-			string _Content = JsonConvert.SerializeObject(content, Newtonsoft.Json.Formatting.Indented, new JsonSerializerSettings
+			string json = JsonConvert.SerializeObject(content, Newtonsoft.Json.Formatting.Indented, new JsonSerializerSettings
 			{
 				TypeNameHandling = TypeNameHandling.Objects
 			});
 
-			SaveContent(id, _Content);
+			SaveContent(id, json);
 		}
 
         public static bool Stored<T>()

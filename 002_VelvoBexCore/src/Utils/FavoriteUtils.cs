@@ -39,8 +39,7 @@ namespace VelvoBex.Core.Utils
 
 			// The name has no .lnk extension, so only an item with exactly this name is found and
 			// deleted.
-			string linkPath = Path.Combine(favoritesPath, "EvvoLin");
-			return linkPath;
+			return Path.Combine(favoritesPath, "EvvoLin");
 		}
 	}
 }

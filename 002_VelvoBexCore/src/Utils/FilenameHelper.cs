@@ -40,7 +40,7 @@ namespace VelvoBex.Core.Utils
 				return filename;
 			}
 			// Drops four characters, the length of ".ist", e.g. "a.txt.ist" becomes "a.txt".
-			return filename.Substring(0, filename.Length - 4);
+			return filename.Substring(0, filename.Length - FileExtension.Length);
 		}
 	}
 }

@@ -96,7 +96,7 @@ namespace VelvoBex.Core.Utils
                     if (!CheckSubKey(currentKey, DriveRegPath))
                     {
                         //create the keys if they are missing, to avoid editing the registry manually.
-                        CreatNavigationPaneIconRegistryKey(currentKey);
+                        CreateNavigationPaneIconRegistryKey(currentKey);
                     }
 
                     using (var driveKey = currentKey.OpenSubKey(DriveRegPath, true))
@@ -183,7 +183,7 @@ namespace VelvoBex.Core.Utils
         /// value 0 here; ShowNavigationPaneIcon then sets it to 1 and overwrites the label, icon
         /// and target path.
         /// </summary>
-        private static void CreatNavigationPaneIconRegistryKey(RegistryKey curKey)
+        private static void CreateNavigationPaneIconRegistryKey(RegistryKey curKey)
         {
             //main key
             CreateSetSubKey(curKey, DriveRegPath, null, "EvvoLin", RegistryValueKind.String);

@@ -51,7 +51,7 @@ namespace VelvoBex.Core.Volume
 		/// <summary>
 		/// Takes a physical path, unlike the methods above, which take absolute virtual paths.
 		/// </summary>
-		public abstract void PrepareForDeletion(string phyiscalPathToDelete);
+		public abstract void PrepareForDeletion(string physicalPathToDelete);
 
 		public abstract void CopyDirectoryProperties(string absoluteVirtualSourcePath, string absoluteVirtualDestinationPath);
 	}

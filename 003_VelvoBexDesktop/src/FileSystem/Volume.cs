@@ -709,9 +709,9 @@ namespace VelvoBex.Desktop.FileSystem
         /// <summary>
         /// Closes open handles on the path so it can be deleted; needs a mounted file system.
         /// </summary>
-        public override void PrepareForDeletion(string phyiscalPathToDelete)
+        public override void PrepareForDeletion(string physicalPathToDelete)
         {
-            fileSystem.CloseHandles(phyiscalPathToDelete);
+            fileSystem.CloseHandles(physicalPathToDelete);
         }
     }
 }

@@ -99,14 +99,14 @@ namespace VelvoBex.Core.Encryption.Header
 
             // read
             stream.Seek(32, SeekOrigin.Begin);
-            var bytePlainEOF = new byte[8];
+            var bytePlainEOF = new byte[EOF_LENGTH];
             stream.Read(bytePlainEOF, 0, bytePlainEOF.Length);
             // The length comes from bytes 32-39 in the platform's byte order, which on Windows is
             // little-endian, the same order WriteHeader uses.
             header.SetFileLength(stream, BitConverter.ToInt64(bytePlainEOF, 0), false);
 
-            stream.Seek(0 + 16 + 16 + 8, SeekOrigin.Begin);
-            var byteHeaderPlain = new byte[HEADER_LENGTH - 8 - 16 - 16];
+            stream.Seek(GUID_LENGTH + GUID_LENGTH + EOF_LENGTH, SeekOrigin.Begin);
+            var byteHeaderPlain = new byte[HEADER_LENGTH - EOF_LENGTH - GUID_LENGTH - GUID_LENGTH];
             stream.Read(byteHeaderPlain, 0, byteHeaderPlain.Length);
             var headerPlainText = Encoding.UTF8.GetString(byteHeaderPlain);
             // Six lines written with a trailing '\n' split into 7 parts, with the zero padding in
@@ -162,8 +162,8 @@ namespace VelvoBex.Core.Encryption.Header
 
                 // file length
                 buffer = BitConverter.GetBytes(stream.Length);
-                Array.Copy(buffer, 0, bufferAllHead, offset, 8);
-                offset += 8;
+                Array.Copy(buffer, 0, bufferAllHead, offset, EOF_LENGTH);
+                offset += EOF_LENGTH;
 
                 // write metadata parameters
                 buffer = Encoding.UTF8.GetBytes(KeyIsNameEncrypted + header.MetadataParameters.ValueIsNameEncrypted.ToString().ToLower() + "\n");
@@ -241,12 +241,11 @@ namespace VelvoBex.Core.Encryption.Header
         /// </summary>
         public static bool ReadIstGuid(FileStream fs, ref byte[] guid)
         {
-            bool flag = false;
             try
             {
                 if (fs.Length < HEADER_LENGTH)
                 {
-                    return flag;
+                    return false;
                 }
 
                 fs.Seek(0, SeekOrigin.Begin);
@@ -268,17 +267,15 @@ namespace VelvoBex.Core.Encryption.Header
         /// </summary>
         public static bool ReadEncGuid(FileStream fs, ref byte[] encGuid)
         {
-            bool flag = false;
-
             try
             {
                 if (fs.Length < HEADER_LENGTH)
                 {
-                    return flag;
+                    return false;
                 }
 
                 // seek read
-                fs.Seek(16, SeekOrigin.Begin);
+                fs.Seek(GUID_LENGTH, SeekOrigin.Begin);
                 fs.Read(encGuid, 0, GUID_LENGTH);
 
                 return true;
@@ -292,7 +289,6 @@ namespace VelvoBex.Core.Encryption.Header
 
         public static bool ReadEof(FileStream fs, ref long endOfFile)
         {
-            bool flag = false;
             byte[] tempBuff = new byte[EOF_LENGTH];
 
             try
@@ -301,7 +297,7 @@ namespace VelvoBex.Core.Encryption.Header
                 // left unchanged.
                 if (fs.Length < HEADER_LENGTH)
                 {
-                    return flag;
+                    return false;
                 }
 
                 // seek read

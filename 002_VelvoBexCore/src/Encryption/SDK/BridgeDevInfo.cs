@@ -7,7 +7,7 @@ namespace VelvoBex.Core.Encryption.SDK
         /// <summary>
         /// Marshalled as exactly 13 inline bytes; the array must have that length.
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 13)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = SDKType.PRODUCT_DESC_LEN)]
         public byte[] m_productDesc;
     }
 }

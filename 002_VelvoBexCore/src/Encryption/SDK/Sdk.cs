@@ -88,7 +88,7 @@ namespace VelvoBex.Core.Encryption.SDK
         /// </summary>
         /// <param name="aType">加密/解密 的类型 1为加密 2为解密</param>
         [DllImport(EvvoLinDevAPIDLLName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int EncryptData_MyAPI(IntPtr aFd, byte aType, uint aInputDataLen, byte[] inputData, uint aOutputDataLen, ref uint aOutputVaildLen, byte[] outputData, ulong aLba);
+        public static extern int EncryptData_MyAPI(IntPtr aFd, byte aType, uint aInputDataLen, byte[] inputData, uint aOutputDataLen, ref uint aOutputValidLen, byte[] outputData, ulong aLba);
 
         /// <summary>
         /// 获取 SN 用于注册 
@@ -261,7 +261,7 @@ namespace VelvoBex.Core.Encryption.SDK
         /// 加密/解密
         /// </summary>
         /// <param name="type"> 1 加密 【data->en_data】 2 解密 【en_data->data】 </param>
-        private static int EncryptOrDecryptData(string devName, byte type, int dataLenght, byte[] inputData, byte[] outputData)
+        private static int EncryptOrDecryptData(string devName, byte type, int dataLength, byte[] inputData, byte[] outputData)
         {
             // Open, transform and close all run under the lock, so two transforms cannot share or
             // race on a device handle.
@@ -282,15 +282,15 @@ namespace VelvoBex.Core.Encryption.SDK
                         return ret;
                     }
                     //加密
-                    uint vaildLen = 0;
+                    uint validLen = 0;
                     // The input length is also used as the output capacity, so outputData must
-                    // hold at least dataLenght bytes and the output is assumed to be the same size
+                    // hold at least dataLength bytes and the output is assumed to be the same size
                     // as the input.
-                    ret = DongleSDK.EncryptData_MyAPI(fd, type, (uint)dataLenght, inputData, (uint)dataLenght, ref vaildLen, outputData, 0);
+                    ret = DongleSDK.EncryptData_MyAPI(fd, type, (uint)dataLength, inputData, (uint)dataLength, ref validLen, outputData, 0);
                     if (0 != ret)
                     {
                         LogOutHelper.ClientLog.Error("调用SDK EncryptData_MyAPI 失败，返回错误码" + ret);
-                        LogOutHelper.ClientLog.Error(string.Format("调用SDK EncryptData_MyAPI 失败，参数为dataLenght={0} inputData={1}", dataLenght, inputData));
+                        LogOutHelper.ClientLog.Error(string.Format("调用SDK EncryptData_MyAPI 失败，参数为dataLenght={0} inputData={1}", dataLength, inputData));
                         DongleSDK.CloseDev_QJAPI(ref fd);
                         return ret;
                     }
@@ -318,15 +318,15 @@ namespace VelvoBex.Core.Encryption.SDK
         }
 
 
-        public static int EncryptData(string devName, int dataLenght, byte[] inputPlainData, byte[] outputCipherData)
+        public static int EncryptData(string devName, int dataLength, byte[] inputPlainData, byte[] outputCipherData)
         {
             // 1 selects encryption and 2 decryption, following the SDK's aType setting.
-            return EncryptOrDecryptData(devName, 1, dataLenght, inputPlainData, outputCipherData);
+            return EncryptOrDecryptData(devName, 1, dataLength, inputPlainData, outputCipherData);
         }
 
-        public static int DecryptData(string devName, int dataLenght, byte[] inputCipherData, byte[] outputPlainData)
+        public static int DecryptData(string devName, int dataLength, byte[] inputCipherData, byte[] outputPlainData)
         {
-            return EncryptOrDecryptData(devName, 2, dataLenght, inputCipherData, outputPlainData);
+            return EncryptOrDecryptData(devName, 2, dataLength, inputCipherData, outputPlainData);
         }
 
         public static string GetSn(string dev)
@@ -494,7 +494,7 @@ namespace VelvoBex.Core.Encryption.SDK
         /// Same open, transform and close sequence and lock as EncryptOrDecryptData, but uses the
         /// SDK's 32-byte packet call, which takes no valid-length output.
         /// </summary>
-        private static int EncryptOrDecrypt32Bytes(string devName, byte type, int dataLenght, byte[] inputData, byte[] outputData)
+        private static int EncryptOrDecrypt32Bytes(string devName, byte type, int dataLength, byte[] inputData, byte[] outputData)
         {
             lock (sdkLock)
             {
@@ -511,11 +511,11 @@ namespace VelvoBex.Core.Encryption.SDK
                         return ret;
                     }
                     //加密
-                    ret = DongleSDK.EncryptData32Byte_MyAPI(fd, type, (uint)dataLenght, inputData, (uint)dataLenght, outputData);
+                    ret = DongleSDK.EncryptData32Byte_MyAPI(fd, type, (uint)dataLength, inputData, (uint)dataLength, outputData);
                     if (0 != ret)
                     {
                         LogOutHelper.ClientLog.Error("调用SDK EncryptData32Byte_MyAPI 失败，返回错误码" + ret);
-                        LogOutHelper.ClientLog.Error(string.Format("调用SDK EncryptData32Byte_MyAPI 失败，参数为dataLenght={0} inputData={1}", dataLenght, inputData));
+                        LogOutHelper.ClientLog.Error(string.Format("调用SDK EncryptData32Byte_MyAPI 失败，参数为dataLenght={0} inputData={1}", dataLength, inputData));
                         DongleSDK.CloseDev_QJAPI(ref fd);
                         return ret;
                     }
@@ -539,14 +539,14 @@ namespace VelvoBex.Core.Encryption.SDK
 
             return 0;
         }
-        public static int Encrypt32Bytes(string devName, int dataLenght, byte[] inputPlainData, byte[] outputCipherData)
+        public static int Encrypt32Bytes(string devName, int dataLength, byte[] inputPlainData, byte[] outputCipherData)
         {
-            return EncryptOrDecrypt32Bytes(devName, 1, dataLenght, inputPlainData, outputCipherData);
+            return EncryptOrDecrypt32Bytes(devName, 1, dataLength, inputPlainData, outputCipherData);
         }
 
-        public static int Decrypt32Bytes(string devName, int dataLenght, byte[] inputCipherData, byte[] outputPlainData)
+        public static int Decrypt32Bytes(string devName, int dataLength, byte[] inputCipherData, byte[] outputPlainData)
         {
-            return EncryptOrDecrypt32Bytes(devName, 2, dataLenght, inputCipherData, outputPlainData);
+            return EncryptOrDecrypt32Bytes(devName, 2, dataLength, inputCipherData, outputPlainData);
         }
 
 
