@@ -83,7 +83,7 @@ namespace VelvoBex.ViewModel
             NotifyBox.ShowErrors("DongleEncModeException", true, filename + ", ", true);
         }
 
-        public void OnDongleUSBEncryptionExceptionn()
+        public void OnDongleUSBEncryptionException()
         {
 
         }
@@ -224,7 +224,7 @@ namespace VelvoBex.ViewModel
                                 {
                                     // This open is only a probe and is closed right away in finally.
                                     // It repeats until opening no longer raises IOException.
-                                    fIn = SecFile.GenerateFileSteam(physicalPath, FileMode.Open, FileSystemRights.Read, FileShare.ReadWrite, FileAttributes.Normal);
+                                    fIn = SecFile.GenerateFileStream(physicalPath, FileMode.Open, FileSystemRights.Read, FileShare.ReadWrite, FileAttributes.Normal);
                                     break;
                                 }
                                 catch (IOException)

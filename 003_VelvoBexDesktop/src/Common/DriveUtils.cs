@@ -9,7 +9,7 @@ namespace VelvoBex.Desktop.Common
         /// <summary>
         /// True when a drive with this letter is already present.
         /// </summary>
-        public static bool IsDriverLetterValid(string driveLetter)
+        public static bool IsDriveLetterInUse(string driveLetter)
         {
             var letter = driveLetter.TrimEnd('\\', '/');
             return DriveInfo.GetDrives().Any(o => o.Name.TrimEnd('\\', '/').Equals(letter, StringComparison.OrdinalIgnoreCase));

@@ -54,7 +54,7 @@ namespace VelvoBex.Desktop.Common
         /// <summary>
         /// Opening a cloud placeholder can wait for the provider to fetch it, so it runs as a task.
         /// </summary>
-        public static FileStream OpenOrCreateReparsePonitTask(string path, FileMode mode, FileAccess access, FileShare share)
+        public static FileStream OpenOrCreateReparsePointTask(string path, FileMode mode, FileAccess access, FileShare share)
         {
             return Task.Run(() => OpenOrCreateFileStream(path, mode, access, share)).GetAwaiter().GetResult();
         }

@@ -1,4 +1,5 @@
 using VelvoBex.Core;
+using VelvoBex.Core.Common;
 using VelvoBex.Core.Service;
 using VelvoBex.Core.Volume;
 using VelvoBex.Desktop.FileSystem.Delegate;
@@ -20,7 +21,7 @@ namespace VelvoBex.Desktop.FileSystem
             _core = core;
             // One Volume is built per service, with a fixed identifier; every call here goes to
             // that same instance.
-            volume = new Volume("713CC6CE-B3E2-4fd9-838D-D28F558F6866", core, sysDelegate);
+            volume = new Volume(Defaults.CBFSGuid, core, sysDelegate);
         }
 
         /// <summary>

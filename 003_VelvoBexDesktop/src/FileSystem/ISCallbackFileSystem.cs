@@ -80,14 +80,14 @@ namespace VelvoBex.Desktop.FileSystem
             }
             if (exception is AccessDeniedException)
             {
-                return new CBFSConnectCustomException(5);
+                return new CBFSConnectCustomException(CBFSUtils.ERROR_ACCESS_DENIED);
             }
             if (exception is OnDemandException)
             {
-                return new CBFSConnectCustomException(59);
+                return new CBFSConnectCustomException(Win32Error.ERROR_UNEXP_NET_ERR);
             }
             // Default code, kept when SysErrorUtil fails so that a code is always produced.
-            var error = (uint) 1;
+            var error = Win32Error.ERROR_INVALID_FUNCTION;
             try
             {
                 error = SysErrorUtil.GetCodeFromException(exception);
@@ -113,18 +113,17 @@ namespace VelvoBex.Desktop.FileSystem
         {
             var action = FileSystemUtils.ToCBNotifyFileAction(e.Type);
             var physicalPath = e.PhysicalPath;
-            var VirtualPath = volume.GetVirtualPath(physicalPath);
+            var virtualPath = volume.GetVirtualPath(physicalPath);
             // Whether the path was cached must be read before InvalidatePaths clears it, because
             // the delete branch below depends on it.
-            var bExists = PathCache.Current.ContainsPhysicalPath(physicalPath);
-            PathCache.Current.InvalidatePaths(VirtualPath, physicalPath, e.IsDirectory);
-            // Despite its name, this is the drive letter joined with the parent folder of the
-            // virtual path, which is the folder Explorer is asked to refresh.
-            var physicalItem =
-                Path.Combine(core.CoreSetting.VolumeSettings.DriveLetter + Path.GetDirectoryName(VirtualPath));
-            // Despite its name, this is the changed item itself as seen through the mounted drive
-            // letter.
-            var parentDir = Path.Combine(core.CoreSetting.VolumeSettings.DriveLetter + VirtualPath);
+            var wasCached = PathCache.Current.ContainsPhysicalPath(physicalPath);
+            PathCache.Current.InvalidatePaths(virtualPath, physicalPath, e.IsDirectory);
+            // The drive letter joined with the parent folder of the virtual path, which is the
+            // folder Explorer is asked to refresh.
+            var mountedParentFolder =
+                Path.Combine(core.CoreSetting.VolumeSettings.DriveLetter + Path.GetDirectoryName(virtualPath));
+            // The changed item itself as seen through the mounted drive letter.
+            var mountedItem = Path.Combine(core.CoreSetting.VolumeSettings.DriveLetter + virtualPath);
             // Only content changes to encrypted files are recorded, tagged "FCH" with the change
             // time.
             if (physicalPath.HasIScryptorExtension() && e.Type == IO.FileSystemItemChangedType.Changed)
@@ -139,15 +138,15 @@ namespace VelvoBex.Desktop.FileSystem
                 {
                     // A plain file is announced on the volume only when the delegate accepts it; a
                     // null delegate counts as not accepted and falls through with no notification.
-                    if (systemDelegate?.OnPlainTextFileCreating(physicalPath, physicalItem) ?? false)
+                    if (systemDelegate?.OnPlainTextFileCreating(physicalPath, mountedParentFolder) ?? false)
                     {
-                        NotifyDirectoryChange(VirtualPath, action, true);
+                        NotifyDirectoryChange(virtualPath, action, true);
                         return;
                     }
                 }
-                else if (!File.Exists(parentDir) && !Directory.Exists(parentDir))
+                else if (!File.Exists(mountedItem) && !Directory.Exists(mountedItem))
                 {
-                    NotifyDirectoryChange(VirtualPath, action, true);
+                    NotifyDirectoryChange(virtualPath, action, true);
                     return;
                 }
             }
@@ -158,19 +157,19 @@ namespace VelvoBex.Desktop.FileSystem
                     // A deletion is announced only for a path that was in the cache and is now
                     // really gone from the backing storage, so a stale delete event for a
                     // recreated item is ignored.
-                    if (bExists)
+                    if (wasCached)
                     {
                         if (!(File.Exists(physicalPath) || Directory.Exists(physicalPath)))
                         {
-                            NotifyDirectoryChange(VirtualPath, action, true);
+                            NotifyDirectoryChange(virtualPath, action, true);
                         }
                     }
                     // The parent folder is refreshed on every delete, whether or not the volume
                     // was notified.
-                    ShellInteropUtils.RefreshDir(physicalItem);
+                    ShellInteropUtils.RefreshDir(mountedParentFolder);
                     return;
                 }
-                ShellInteropUtils.RefreshDir(physicalItem);
+                ShellInteropUtils.RefreshDir(mountedParentFolder);
             }
         }
 
@@ -332,7 +331,7 @@ namespace VelvoBex.Desktop.FileSystem
             int id = 0;
             lock (lockObj)
             {
-                operations.DoGetVolumnId(this, ref id);
+                operations.DoGetVolumeId(this, ref id);
                 e.VolumeId = id;
             }
             enumCallBack = Callback.GetVolumeId;
@@ -360,7 +359,7 @@ namespace VelvoBex.Desktop.FileSystem
                 // to.
                 if (exc is AccessDeniedException || exc is OnDemandException)
                 {
-                    e.ResultCode = 82;
+                    e.ResultCode = (int)Win32Error.ERROR_CANNOT_MAKE;
                     return;
                 }
                 // A CBFSConnectCustomException already carries the code to return; any other

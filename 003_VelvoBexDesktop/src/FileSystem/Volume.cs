@@ -104,7 +104,7 @@ namespace VelvoBex.Desktop.FileSystem
                 if (startMountTime.AddMilliseconds(300000) < DateTime.Now)
                 {
                     LogOutHelper.ClientLog.Error("mount over time");
-                    throw new VolumeMountTimedOutExcpetion();
+                    throw new VolumeMountTimedOutException();
                 }
                 Thread.Sleep(1000);
             }
@@ -121,7 +121,7 @@ namespace VelvoBex.Desktop.FileSystem
                 // The mounting point is added only after the worker thread has ended, and only if
                 // it left the storage in place; a failed mount deletes the storage, so this step
                 // is skipped.
-                fileSystem.AddMountingPoint(driveName, 131072, 0L);
+                fileSystem.AddMountingPoint(driveName, (int)MountFlags.CBFS_SYMLINK_MOUNT_MANAGER, 0L);
             }
         }
 
@@ -131,9 +131,9 @@ namespace VelvoBex.Desktop.FileSystem
             {
                 LogOutHelper.ClientLog.Info("Volumnn 开始 Mount");
                 _mountState = MountState.Mounting;
-                // When the configured letter fails this check the volume falls back to "M:" and
+                // When the configured letter is already in use the volume falls back to "M:" and
                 // writes that back into the settings.
-                if (DriveUtils.IsDriverLetterValid(_volumeSettings.DriveLetter))
+                if (DriveUtils.IsDriveLetterInUse(_volumeSettings.DriveLetter))
                 {
                     LogOutHelper.ClientLog.Error("该卷的驱动器符号已经存在");
                     _volumeSettings.DriveLetter = "M:";

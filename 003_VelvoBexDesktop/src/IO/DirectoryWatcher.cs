@@ -206,18 +206,18 @@ namespace VelvoBex.Desktop.IO
                 // dirWatcher watches names of directories and fileWatcher names and write times of
                 // files.
                 var isDir = sender == dirWatcher;
-                var delarg = new FileSystemItemChangedEventArgs(renameEvent.OldFullPath,
+                var deletedArgs = new FileSystemItemChangedEventArgs(renameEvent.OldFullPath,
                     FileSystemItemChangedType.Deleted,
                     utctime, isDir,
                     false);
-                var createarg = new FileSystemItemChangedEventArgs(renameEvent.FullPath,
+                var createdArgs = new FileSystemItemChangedEventArgs(renameEvent.FullPath,
                     FileSystemItemChangedType.Created,
                     utctime, isDir,
                     true);
 
-                Enqueue(delarg);
+                Enqueue(deletedArgs);
 
-                Enqueue(createarg);
+                Enqueue(createdArgs);
             }
             else
             {

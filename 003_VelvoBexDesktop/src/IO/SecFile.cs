@@ -31,7 +31,7 @@ namespace VelvoBex.Desktop.IO
         /// </summary>
         private static readonly List<SecFile> ListCache = new List<SecFile>();
         /// <summary>
-        /// Every stream opened by GenerateFileSteam is kept here so Collect can close it. The value
+        /// Every stream opened by GenerateFileStream is kept here so Collect can close it. The value
         /// is always 1 in the shown code.
         /// </summary>
         private static readonly Dictionary<FileStream, long> streamUseCache = new Dictionary<FileStream, long>();
@@ -111,14 +111,14 @@ namespace VelvoBex.Desktop.IO
                             ValueHardwareVersion = "*"
                         });
 
-                        Stream = GenerateFileSteam(FullPath, Mode, Rights, Share, Attributes);
+                        Stream = GenerateFileStream(FullPath, Mode, Rights, Share, Attributes);
                         HeaderManager.WriteHeader(Stream, new byte[16], Header);
                     }
                     else
                     {
                         // Open the stream first. A handle with neither read nor write data returns
                         // without a header and without being added to ListCache.
-                        Stream = GenerateFileSteam(FullPath, Mode, Rights, Share, Attributes);
+                        Stream = GenerateFileStream(FullPath, Mode, Rights, Share, Attributes);
 
                         if ((Rights & FileSystemRights.ReadData) != FileSystemRights.ReadData && (rights & FileSystemRights.WriteData) != FileSystemRights.WriteData)
                         {
@@ -130,7 +130,7 @@ namespace VelvoBex.Desktop.IO
                 }
                 else
                 {
-                    Stream = GenerateFileSteam(FullPath, Mode, Rights, Share, Attributes);
+                    Stream = GenerateFileStream(FullPath, Mode, Rights, Share, Attributes);
                 }
 
 
@@ -153,7 +153,7 @@ namespace VelvoBex.Desktop.IO
         /// The stream is always requested ReadWrite whatever the rights. It falls back to Read only
         /// after an access or IO failure.
         /// </summary>
-        public static FileStream GenerateFileSteam(string fullPath, FileMode mode, FileSystemRights rights, FileShare share, FileAttributes attributes)
+        public static FileStream GenerateFileStream(string fullPath, FileMode mode, FileSystemRights rights, FileShare share, FileAttributes attributes)
         {
             var fileAccess = ConvertFileAccessFromRight(rights);
 
@@ -162,7 +162,7 @@ namespace VelvoBex.Desktop.IO
             {
                 if (FileSystemUtils.IsReparsePoint(attributes))
                 {
-                    stream = FileSystemUtils.OpenOrCreateReparsePonitTask(fullPath, mode, FileAccess.ReadWrite, share);
+                    stream = FileSystemUtils.OpenOrCreateReparsePointTask(fullPath, mode, FileAccess.ReadWrite, share);
                 }
                 else
                 {
@@ -175,7 +175,7 @@ namespace VelvoBex.Desktop.IO
                 // opener.
                 if (NativeMethods.GetCodeFromHResult(ioException.HResult) == 1920u)
                 {
-                    stream = FileSystemUtils.OpenOrCreateReparsePonitTask(fullPath, mode, FileAccess.ReadWrite, share);
+                    stream = FileSystemUtils.OpenOrCreateReparsePointTask(fullPath, mode, FileAccess.ReadWrite, share);
                 }
                 else
                 {
@@ -327,7 +327,7 @@ namespace VelvoBex.Desktop.IO
                 // Reopen only after a successful copy, so that Stream points at the new file.
                 if (needReloadNewStream)
                 {
-                    Stream = GenerateFileSteam(FullPath, Mode, Rights, Share, Attributes);
+                    Stream = GenerateFileStream(FullPath, Mode, Rights, Share, Attributes);
                 }
             }
         }
@@ -402,7 +402,7 @@ namespace VelvoBex.Desktop.IO
             }
             fi.MoveTo(newPath);
             this.FullPath = newPath;
-            Stream = GenerateFileSteam(FullPath, FileMode.Open, Rights, Share, Attributes);
+            Stream = GenerateFileStream(FullPath, FileMode.Open, Rights, Share, Attributes);
         }
 
         /// <summary>
@@ -423,7 +423,7 @@ namespace VelvoBex.Desktop.IO
                 Header?.SetFileLength(Stream, length, true);
                 //计算真实文件大小，在加上个header的大小
                 length = EncryptionService.Round2XtsSectorSize(length);
-                length += 4096;//主要是为了保存xts模式的持久化的数据
+                length += HeaderManager.HEADER_LENGTH;//主要是为了保存xts模式的持久化的数据
                 Stream.Position = length;
                 Stream.SetLength(length);
                 Stream.Flush();

@@ -211,7 +211,7 @@ namespace VelvoBex.Tests.Desktop
         public void OnDeniedFileExtension(string filename) => Record("OnDeniedFileExtension " + filename);
         public void OnDeletingLocationIsRestricted(string virtualPath) => Record("OnDeletingLocationIsRestricted " + virtualPath);
         public void OnDongleEncModeException(string filename, string fileEncMode, string dongleEncMode) => Record("OnDongleEncModeException " + filename);
-        public void OnDongleUSBEncryptionExceptionn() => Record("OnDongleUSBEncryptionExceptionn");
+        public void OnDongleUSBEncryptionException() => Record("OnDongleUSBEncryptionException");
         public void OnDriveOutOfSpace(string virtualPath, string driveName, long requiredBytes, long availableBytes, long totalBytes) => Record("OnDriveOutOfSpace");
         public void OnPathTooLong(string physicalPath) => Record("OnPathTooLong");
         public void OnNameConflict(string currentVirtualPath, string currentPhysicalPath, bool isDirectory) => Record("OnNameConflict " + currentVirtualPath);

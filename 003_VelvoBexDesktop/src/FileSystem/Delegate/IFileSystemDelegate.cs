@@ -37,7 +37,7 @@ namespace VelvoBex.Desktop.FileSystem.Delegate
 
         void OnDongleEncModeException(string filename, string fileEncMode, string dongleEncMode);
 
-        void OnDongleUSBEncryptionExceptionn();
+        void OnDongleUSBEncryptionException();
 
         void OnDriveOutOfSpace(string virtualPath, string driveName, long requiredBytes, long availableBytes, long totalBytes);
 

@@ -19,7 +19,7 @@ namespace VelvoBex.Desktop.FileSystem.Exceptions
     {
     }
 
-    public class VolumeMountTimedOutExcpetion : Exception
+    public class VolumeMountTimedOutException : Exception
     {
     }
 }

@@ -532,7 +532,7 @@ namespace VelvoBex.Desktop.FileSystem.Operations
         /// <summary>
         /// Derived from the volume's guid, so the same drive keeps the same id.
         /// </summary>
-        public void DoGetVolumnId(Cbfs sender, ref int id)
+        public void DoGetVolumeId(Cbfs sender, ref int id)
         {
             id = new Guid(Defaults.CBFSGuid).GetHashCode();
         }
@@ -647,7 +647,7 @@ namespace VelvoBex.Desktop.FileSystem.Operations
             }
             catch (DongleUSBEncryptionException)
             {
-                systemDelegate?.OnDongleUSBEncryptionExceptionn();
+                systemDelegate?.OnDongleUSBEncryptionException();
                 throw;
             }
         }

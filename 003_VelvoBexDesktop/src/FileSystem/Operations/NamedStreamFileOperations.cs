@@ -509,15 +509,15 @@ namespace VelvoBex.Desktop.FileSystem.Operations
             // Splits on ':'. For example, "\a.txt:meta" gives "\a.txt", mapped through GetPath,
             // with ":meta" appended, the host file's named stream. Any third part, such as a
             // stream type, is ignored.
-            var indexOfSeperator = namestreamFileName.Split(':');
-            return GetPath(indexOfSeperator[0]) + ":" + indexOfSeperator[1];
+            var parts = namestreamFileName.Split(':');
+            return GetPath(parts[0]) + ":" + parts[1];
         }
 
         private string GetRealPath(string namestreamPath)
         {
             // Keeps only the part before the first ':', which is the host file's real path.
-            var indexOfSeperator = namestreamPath.Split(':');
-            return GetPath(indexOfSeperator[0]);
+            var parts = namestreamPath.Split(':');
+            return GetPath(parts[0]);
         }
 
 
@@ -530,18 +530,17 @@ namespace VelvoBex.Desktop.FileSystem.Operations
             }
             catch (COMException e)
             {
-                var ex = e as Exception;
                 // Only a COMException whose low 16 bits equal 1920 is swallowed, and then null is
                 // returned. Every other COMException is rethrown.
-                if ((e.HResult & 0x0000FFFF) != 1920) { throw ex; }
+                if ((e.HResult & 0x0000FFFF) != 1920) { throw e; }
             }
             return null;
         }
 
-        private FileStream ReadNameStream(IntPtr contextInprt, string filename, out bool isNew)
+        private FileStream ReadNameStream(IntPtr contextPtr, string filename, out bool isNew)
         {
             isNew = false;
-            var context = (NamedStreamContext)CbfsContext.GetContextFromIntPtr(contextInprt);
+            var context = (NamedStreamContext)CbfsContext.GetContextFromIntPtr(contextPtr);
             // A stream owned by the context is returned with isNew false, so callers never close
             // the shared stream.
             if (context?.Stream != null)

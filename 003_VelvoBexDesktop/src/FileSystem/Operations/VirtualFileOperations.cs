@@ -103,9 +103,9 @@ namespace VelvoBex.Desktop.FileSystem.Operations
         public override void DoGetFileInfo(Cbfs sender, CbfsGetFileInfoEventArgs args,
             ref bool? isEncrypted, ref OnDemandState? onDemandState)
         {
-            // Size, attributes and dates come from CreatDesktopIniInfo, so they match what
+            // Size, attributes and dates come from CreateDesktopIniInfo, so they match what
             // DoReadFile serves.
-            var info = CreatDesktopIniInfo(args.FileName, false);
+            var info = CreateDesktopIniInfo(args.FileName, false);
             if (info != null)
             {
                 args.FileExists = true;
@@ -140,7 +140,7 @@ namespace VelvoBex.Desktop.FileSystem.Operations
             // the virtual file.
             if (IOUtils.IsDesktopIniFilename(args.FileName))
             {
-                var desktopIniInfo = CreatDesktopIniInfo(args.DirectoryName, true);
+                var desktopIniInfo = CreateDesktopIniInfo(args.DirectoryName, true);
                 if (desktopIniInfo != null)
                 {
                     args.FileId = 0;
@@ -165,7 +165,7 @@ namespace VelvoBex.Desktop.FileSystem.Operations
 
         #region Tool
 
-        private FileSystemEntryInfoEx CreatDesktopIniInfo(string filename, bool isContainRoot)
+        private FileSystemEntryInfoEx CreateDesktopIniInfo(string filename, bool isContainRoot)
         {
             FileSystemEntryInfoEx info = null;
             var content = GetOneOrTwoLevelDesktopIniContent(filename, isContainRoot);

@@ -40,8 +40,8 @@ namespace VelvoBex.Desktop.Locations.Providers
             if (EnvironmentUtils.EqualsEightOne)
                 return OnDemandState.Local;
             // True when the tag has no bits outside the cloud tag and its mask.
-            var hasRPflag = ((int)info.ReparsePointTag & ~ReparseTagCloud & ~ReparseTagCloudMask) == 0;
-            if (!info.IsReparsePoint || !hasRPflag)
+            var hasCloudTag = ((int)info.ReparsePointTag & ~ReparseTagCloud & ~ReparseTagCloudMask) == 0;
+            if (!info.IsReparsePoint || !hasCloudTag)
                 return OnDemandState.Local;
 
             // An offline attribute means only a stub exists locally; otherwise the cloud file is
