@@ -23,7 +23,7 @@ namespace VelvoBex.ShellExt
         readonly string DB_KEY_NAME = "Name=";
         readonly string DB_KEY_PATH = "Path=";
         readonly string DB_KEY_ENABLED = "Enabled=";
-        readonly string DB_LINE_SPERATOR = ";;";
+        readonly string DB_LINE_SEPARATOR = ";;";
 
         readonly FileSystemWatcher watcher;
         readonly ReaderWriterLock locker;
@@ -45,7 +45,7 @@ namespace VelvoBex.ShellExt
             Directory.CreateDirectory(path);
             this.watcher = new FileSystemWatcher(path, FILE_DB_NAME);
             this.watcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.Size;
-            this.watcher.Changed += new FileSystemEventHandler(Watcher_Changed);
+            this.watcher.Changed += Watcher_Changed;
             this.watcher.EnableRaisingEvents = true;
             WriteLog("FsWatcher is initialized");
 
@@ -68,7 +68,7 @@ namespace VelvoBex.ShellExt
             set;
         }
 
-        private string VirDriverName
+        private string VirtualDriveName
         {
             get;
             set;
@@ -89,13 +89,13 @@ namespace VelvoBex.ShellExt
             ClearDictionaryCache();
             try
             {
-                string[] listTemp = File.ReadAllLines(DBFilePath, Encoding.UTF8);
+                string[] lines = File.ReadAllLines(DBFilePath, Encoding.UTF8);
 
-                if ((listTemp != null) && (listTemp.Count() > 0))
+                if ((lines != null) && (lines.Count() > 0))
                 {
-                    for (int i = 0; i < listTemp.Length; i++)
+                    for (int i = 0; i < lines.Length; i++)
                     {
-                        string item = listTemp[i];
+                        string item = lines[i];
                         // A blank line is taken as a half-written file, so parsing stops here and
                         // keeps whatever entries were cached before it.
                         if (string.IsNullOrWhiteSpace(item))//时数据为空，加密数据库文件未正常写入
@@ -108,31 +108,31 @@ namespace VelvoBex.ShellExt
                         // drive root with a trailing backslash, e.g. "J:" against "J:\".
                         if (i == 0) //第一个是虚拟磁盘
                         {
-                            VirDriverName = item;
+                            VirtualDriveName = item;
                         }
                         else if (item.StartsWith(DB_KEY_NAME))
                         {
                             // A cloud line holds three fields joined by ";;", e.g.
                             // "Name=Box;;Path=D:\Store\Box;;Enabled=1"; any other shape is
                             // skipped.
-                            string[] subItems = item.Split(new string[] { DB_LINE_SPERATOR }, StringSplitOptions.RemoveEmptyEntries);
+                            string[] subItems = item.Split(new string[] { DB_LINE_SEPARATOR }, StringSplitOptions.RemoveEmptyEntries);
                             if ((subItems.Length == 3) &&
                                 subItems[0].StartsWith(DB_KEY_NAME) &&
                                 subItems[1].StartsWith(DB_KEY_PATH) &&
                                 subItems[2].StartsWith(DB_KEY_ENABLED))
                             {
-                                string key_cloud_name = subItems[0].Remove(0, DB_KEY_NAME.Length);
-                                string keyRealParentPath = subItems[1].Remove(0, DB_KEY_PATH.Length);
-                                string key_enabled = subItems[2].Remove(0, DB_KEY_ENABLED.Length);
+                                string cloudName = subItems[0].Remove(0, DB_KEY_NAME.Length);
+                                string realParentPath = subItems[1].Remove(0, DB_KEY_PATH.Length);
+                                string enabled = subItems[2].Remove(0, DB_KEY_ENABLED.Length);
 
                                 // Only entries whose enabled flag is exactly "1" go into the
                                 // cache; values such as "true" or "0" are ignored.
-                                if (!string.IsNullOrWhiteSpace(key_cloud_name) &&
-                                    !string.IsNullOrWhiteSpace(keyRealParentPath) &&
-                                    !string.IsNullOrWhiteSpace(key_enabled) &&
-                                    key_enabled == "1")
+                                if (!string.IsNullOrWhiteSpace(cloudName) &&
+                                    !string.IsNullOrWhiteSpace(realParentPath) &&
+                                    !string.IsNullOrWhiteSpace(enabled) &&
+                                    enabled == "1")
                                 {
-                                    AddToDictionaryCache(key_cloud_name, keyRealParentPath);
+                                    AddToDictionaryCache(cloudName, realParentPath);
                                 }
                             }
                         }
@@ -141,7 +141,7 @@ namespace VelvoBex.ShellExt
             }
             catch (Exception ex)
             {
-                WriteLog(ex.Message.ToString());
+                WriteLog(ex.Message);
             }
         }
 
@@ -225,14 +225,14 @@ namespace VelvoBex.ShellExt
                 string parentPath = System.IO.Path.GetDirectoryName(path);
                 string fileName = Path.GetFileName(path);
                 System.IO.FileInfo fi = new System.IO.FileInfo(path);
-                FileAttributes sysHiddenAttributeFILE =
+                FileAttributes systemHiddenAttributes =
                     FileAttributes.NotContentIndexed |
                     FileAttributes.Normal |
                     FileAttributes.Hidden |
                     FileAttributes.System;
                 // Matches only this exact attribute set; a file with any extra or missing flag
                 // gets past this check.
-                if (fi.Attributes == sysHiddenAttributeFILE)
+                if (fi.Attributes == systemHiddenAttributes)
                 {
                     return false;
                 }
@@ -244,7 +244,7 @@ namespace VelvoBex.ShellExt
                 {
                     return false;
                 }
-                if (string.IsNullOrWhiteSpace(VirDriverName))
+                if (string.IsNullOrWhiteSpace(VirtualDriveName))
                 {
                     return false;
                 }
@@ -259,18 +259,18 @@ namespace VelvoBex.ShellExt
                     return false;
                 }
 
-                string driverName = null;
+                string driveName = null;
                 try
                 {
                     // DriveInfo can throw for unusual paths; a failure leaves the drive name null
                     // and the file unmarked.
-                    driverName = new DriveInfo(path).Name;
+                    driveName = new DriveInfo(path).Name;
                 }
                 catch (Exception ex)
                 {
                     WriteLog(ex.Message);
                 }
-                if (driverName != null && driverName == VirDriverName + "\\")
+                if (driveName != null && driveName == VirtualDriveName + "\\")
                 {
                     string virRootName; int pathCount;
                     GetRootFolderName(path, out virRootName, out pathCount);
@@ -290,12 +290,12 @@ namespace VelvoBex.ShellExt
                         // "J:\Box\a\b.txt" with Box mapped to "D:\Store\Box" gives
                         // "D:\Store\Box\a\b.txt". Replace acts on every occurrence of the prefix,
                         // not only the leading one.
-                        string readFilePath = path.Replace(VirDriverName + "\\" + virRootName, realParentPath);
+                        string realFilePath = path.Replace(VirtualDriveName + "\\" + virRootName, realParentPath);
 
-                        WriteLog("真文件路径：" + readFilePath);
+                        WriteLog("真文件路径：" + realFilePath);
                         // A real counterpart carrying the ".ist" suffix means the file is stored
                         // encrypted.
-                        if (File.Exists(readFilePath + ".ist"))
+                        if (File.Exists(realFilePath + ".ist"))
                         {
                             WriteLog("成功Show" + path);
                             return true;
@@ -306,7 +306,7 @@ namespace VelvoBex.ShellExt
                             // With no ".ist" counterpart, a plain real file means the file is not
                             // encrypted; when neither exists the file is still marked, since its
                             // stored name may itself differ.
-                            if (File.Exists(readFilePath))
+                            if (File.Exists(realFilePath))
                             {
                                 WriteLog("真实文件存在 不show");
                                 return false;
