@@ -76,9 +76,9 @@ namespace VelvoBex.ViewModel
         public void OnDongleEncModeException(string filename, string fileEncMode, string dongleEncMode)
         {
             // Only the ".ist" at the end is dropped, so "a.ist.doc.ist" is shown as "a.ist.doc".
-            if (filename?.EndsWith(".ist") == true)
+            if (filename?.EndsWith(FilenameHelper.FileExtension) == true)
             {
-                filename = filename.Substring(0, filename.Length - ".ist".Length);
+                filename = filename.Substring(0, filename.Length - FilenameHelper.FileExtension.Length);
             }
             NotifyBox.ShowErrors("DongleEncModeException", true, filename + ", ", true);
         }

@@ -278,7 +278,6 @@ namespace VelvoBex.Core.Connection
             }
             else
             {
-                jo = jo ?? new JObject();
                 try
                 {
                     var code = jo.Value<int>("code");
